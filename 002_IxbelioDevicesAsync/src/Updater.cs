@@ -595,7 +595,7 @@ namespace Ixbelio.DevicesAsync
 			// The boot loader not currently running is the one replaced: running from A rewrites B
 			// in sector E, otherwise A in sector F. Total grows by the full sections plus the two
 			// written by hand.
-			if (_currentBootVersion.Location == BootLoaderLocation.A)
+			if (_currentBootVersion.Location == BootLoaderLocation.BootA)
 			{
 				this.Total += _hexFile.NumFullBootBSections + 2;
 
@@ -696,7 +696,7 @@ namespace Ixbelio.DevicesAsync
 			if (_bootComm.Stream is UdpMultiClientLineStream)
 			{
 				// move to programming boot loader
-				if (_currentBootVersion >= new BootVersion(BootLoaderLocation.A, 2, 0))
+				if (_currentBootVersion >= new BootVersion(BootLoaderLocation.BootA, 2, 0))
 				{
 					(_bootComm.Stream as UdpMultiClientLineStream).SetRemotePort(65003);
 					await _bootComm.Stream.ReconnectAsync();
@@ -862,7 +862,7 @@ namespace Ixbelio.DevicesAsync
 			{
 
 				// fix up bootloder back to original endpoint
-				if (_bootComm.Stream is UdpMultiClientLineStream && _currentBootVersion >= new BootVersion(BootLoaderLocation.A, 2, 0))
+				if (_bootComm.Stream is UdpMultiClientLineStream && _currentBootVersion >= new BootVersion(BootLoaderLocation.BootA, 2, 0))
 				{
 					(_bootComm.Stream as UdpMultiClientLineStream).SetRemotePort(65001);
 				}
