@@ -25,6 +25,46 @@ namespace Ixbelio.DevicesAsync
         public char Subversion { get; private set; }
         public string AppType { get; private set; }
 
+        #region Scanner features
+
+        /// <summary>
+        /// Scanner firmware with a module heater (thermostat channel and temperature).
+        /// </summary>
+        public bool HasHeater
+        {
+            get { return this >= ScannerFirmwareVersion.MinHeaterVersion; }
+        }
+
+        public bool HasBake
+        {
+            get { return ScannerFirmwareVersion.HasBake(this); }
+        }
+
+        public bool HasMotorPurge
+        {
+            get { return ScannerFirmwareVersion.HasMotorPurge(this); }
+        }
+
+        /// <summary>
+        /// Scanner firmware with the line pressure settings (maximum line and enclosure pressures,
+        /// solenoid slide pressure, enclosure vent, calibration input).
+        /// </summary>
+        public bool HasLinePressure
+        {
+            get { return this >= ScannerFirmwareVersion.MinLinePressureVersion; }
+        }
+
+        /// <summary>
+        /// Scanner firmware with a high and a low speed; it came with the rate lists, so it needs
+        /// ScannerComm.MinSamplingListVersion.
+        /// </summary>
+        public bool HasHiLoSpeed
+        {
+            get { return this >= ScannerComm.MinSamplingListVersion; }
+        }
+
+        #endregion
+
         public static DeviceType DeviceTypeFromString(string type)
         {
             DeviceType result;

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using Ixbelio.CommAsync;
+using Ixbelio.Measurement;
 
 namespace Ixbelio.DevicesAsync
 {
@@ -124,6 +125,21 @@ namespace Ixbelio.DevicesAsync
         public static PhysicalAddress ParseMac(string text)
         {
             return PhysicalAddress.Parse(text.ToUpperInvariant());
+        }
+
+        /// <summary>
+        /// Reads "value unit", as in "15 psi".
+        /// </summary>
+        public static Pressure ParsePressure(string text)
+        {
+            text = text.Trim();
+            var space = text.LastIndexOf(' ');
+            var unit = space < 0 ? null : PressureUnit.FromName(text.Substring(space + 1));
+            if (unit == null)
+            {
+                throw new FormatException("Not a pressure: " + text);
+            }
+            return new Pressure(ParseDouble(text.Substring(0, space)), unit);
         }
 
         public static double[] ParseDoubles(string text)
