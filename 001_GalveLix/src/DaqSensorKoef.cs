@@ -259,8 +259,8 @@ namespace GalveLix
                         return false;
                     Type = new SensorType(SensorClass.Pressure, pType, SensorIntelligence.PC, map);
                 }
-                else if (class0 == SensorClass.Thermometer)
-                    Type = new SensorType(SensorClass.Thermometer, PressureType.Humidity, SensorIntelligence.PC, map);
+                else if (class0 == SensorClass.Rtd)
+                    Type = new SensorType(SensorClass.Rtd, PressureType.Humidity, SensorIntelligence.PC, map);
                 else
                     return null;
 
@@ -359,7 +359,7 @@ namespace GalveLix
         /// </summary>
         public void FromRtdParams(string serialNum, double[] coefs, int map)
         {
-            Type = new SensorType(SensorClass.Thermometer, PressureType.Humidity, SensorIntelligence.PC, map);
+            Type = new SensorType(SensorClass.Rtd, PressureType.Humidity, SensorIntelligence.PC, map);
             _tUnit = TemperatureUnit.C;
             _coefs = coefs;
             _serialNum = serialNum;
@@ -383,7 +383,7 @@ namespace GalveLix
                             case 1: return NumCoefsP1;
                         }
                         return NumCoefsP1;
-                    case SensorClass.Thermometer:
+                    case SensorClass.Rtd:
                         return NumCoefsRtd0;
                 }
                 return 0;

@@ -676,7 +676,7 @@ namespace GalveLix {
             }
 
             if (message != null) {
-                WindowController.Show(new MessageViewModel(message, "Error", 1, MessageIcon.Error, false),
+                WindowController.Show(new MessageViewModel(message, "Error", MessageButtons.OK, MessageIcon.Error, false),
                     true);
                 return false;
             }

@@ -2,7 +2,7 @@ namespace GalveLix
 {
     using System.Threading.Tasks;
     using System.Xml.Linq;
-    using DevicesAsync;
+    using Ixbelio.DevicesAsync;
 
     /// <summary>
     /// Settings for one device: read from and written to XML, pushed to a device and checked.

@@ -1262,7 +1262,7 @@ namespace GalveLix
             if ((this.StreamFormat == ScannerStreamFormat.Iena8) && (this.SampleRateInd > 125))
             {
                 string message = string.Format("The maximum supported sampling rate in IENA-8 format is {0}.{1}Please lower the sampling rate or select a different packet format.", 125, Environment.NewLine);
-                WindowController.Show(new MessageViewModel(message, "Error", MessageButton.Ok, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel(message, "Error", MessageButtons.OK, MessageIcon.Error));
                 return false;
             }
 
@@ -1273,14 +1273,14 @@ namespace GalveLix
                 if ((this.TemperatureSamplingTime == ScannerTemperatureSamplingTime.EverySampleTime) || (this.TemperatureSamplingTime == ScannerTemperatureSamplingTime.PerSecond))
                 {
                     string message = string.Format("The temperature sampling time of {0} is not supported on this version of the scanner firmware.{1} To access this feature, please upgrade your firmware to the latest version", ScannerComm.TemperatureSamplingTimes[((int)this.TemperatureSamplingTime)], Environment.NewLine);
-                    WindowController.Show(new MessageViewModel(message, "Error", MessageButton.Ok, MessageIcon.Error));
+                    WindowController.Show(new MessageViewModel(message, "Error", MessageButtons.OK, MessageIcon.Error));
                     return false;
                 }
             }
 
             if (this.Mode == ScannerMode.Analog && !ScannerFirmwareVersion.HasAnalogMode(this.Firmware))
             {
-                WindowController.Show(new MessageViewModel("This KMPS hardware does not support analog mode", "Error", MessageButton.Ok, MessageIcon.Warning));
+                WindowController.Show(new MessageViewModel("This KMPS hardware does not support analog mode", "Error", MessageButtons.OK, MessageIcon.Warning));
                 return false;
             }
 

@@ -39,11 +39,11 @@ namespace GalveLix.ViewModel
             }
 
             if (result == null) {
-                WindowController.Show(new MessageViewModel("The configuration file is not the correct device type", "Error", MessageButtons.Ok, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel("The configuration file is not the correct device type", "Error", MessageButtons.OK, MessageIcon.Error));
                 return false;
             }
             else if (result == false) {
-                WindowController.Show(new MessageViewModel("The configuration file is corrupt or unreadable", "Error", MessageButtons.Ok, MessageIcon.Error));
+                WindowController.Show(new MessageViewModel("The configuration file is corrupt or unreadable", "Error", MessageButtons.OK, MessageIcon.Error));
                 return false;
             }
             return true;

@@ -84,6 +84,24 @@ namespace GalveLix.ViewModel
             return device;
         }
         
+        /// <summary>
+        /// The kind of unit a comm of the given type talks to, in application or boot mode.
+        /// </summary>
+        public static ConfigDeviceType ConfigType(Ixbelio.DevicesAsync.DeviceType type) {
+            switch (BootComm.GetAppType(type)) {
+                case Ixbelio.DevicesAsync.DeviceType.Scanner:
+                    return ConfigDeviceType.Scanner;
+                case Ixbelio.DevicesAsync.DeviceType.Transducer:
+                    return ConfigDeviceType.Transducer;
+                case Ixbelio.DevicesAsync.DeviceType.KDaq:
+                    return ConfigDeviceType.KDaq;
+                case Ixbelio.DevicesAsync.DeviceType.Kips:
+                    return ConfigDeviceType.Kips;
+                default:
+                    return ConfigDeviceType.None;
+            }
+        }
+
         #region Properties
         public DeviceComm Comm { get; private set; }
 

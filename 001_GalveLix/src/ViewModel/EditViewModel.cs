@@ -132,11 +132,11 @@ namespace GalveLix.ViewModel
                 XDocument kfg = XDocument.Load(dlg.FileName);
                 result = Settings.FromXml(kfg);
                 if (result == null) {
-                    WindowController.Show(new MessageViewModel("The configuration file is not the correct device type", "Error", MessageButtons.Ok, MessageIcon.Error));
+                    WindowController.Show(new MessageViewModel("The configuration file is not the correct device type", "Error", MessageButtons.OK, MessageIcon.Error));
                     return;
                 }
                 if (result == false) {
-                    WindowController.Show(new MessageViewModel("The configuration file is corrupt or unreadable", "Error", MessageButtons.Ok, MessageIcon.Error));
+                    WindowController.Show(new MessageViewModel("The configuration file is corrupt or unreadable", "Error", MessageButtons.OK, MessageIcon.Error));
                 }
             }
         }
@@ -203,7 +203,7 @@ namespace GalveLix.ViewModel
                 }
                 catch(TimeoutException) {
                     SaveTimeout = true;
-                    WindowController.Show(new MessageViewModel("Lost contact with the device.", "Communication Error", MessageButtons.Ok, MessageIcon.Error));
+                    WindowController.Show(new MessageViewModel("Lost contact with the device.", "Communication Error", MessageButtons.OK, MessageIcon.Error));
                 }
                 CloseViewCommand.Execute(null);
             }

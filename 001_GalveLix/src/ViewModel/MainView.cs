@@ -421,8 +421,7 @@ namespace GalveLix.ViewModel {
                                 // Per-device stream retries are raised to 8, above the 3 used for
                                 // broadcast.
                                 comm.Stream.Retries = 8;
-                                var device = new DeviceViewModel() { Comm = comm, RemoteBpvMax = 0 };
-                                await device.SetDeviceDataAsync();
+                                var device = await DeviceViewModel.Create(comm, DeviceViewModel.ConfigType(comm.Type), BootComm.IsBoot(comm.Type));
                                 switch (device.DeviceType) {
                                     case ConfigDeviceType.Scanner:
                                         scanners.Add(device);
@@ -458,11 +457,10 @@ namespace GalveLix.ViewModel {
                     // A unit in boot mode is probed separately, before the normal device search on
                     // the same port.
                     if (portInfo.HasBootDevice) {
-                        var bootComm = new BootComm(portInfo.PortName) { Progress = (progress) => ReportSerialProgress(progress) };
+                        var bootComm = new SerialBootComm(portInfo.PortName) { Progress = (progress) => ReportSerialProgress(progress) };
                         commParams = bootComm.FindSerial((int)RS485Port.Scanner);
                         if (commParams != null) {
-                            var device = new DeviceViewModel() { Comm = bootComm, RemoteBpvMax = 0 };
-                            await device.SetDeviceDataAsync();
+                            var device = await DeviceViewModel.Create(bootComm, DeviceViewModel.ConfigType(bootComm.Type), true);
                             switch (device.DeviceType) {
                                 case ConfigDeviceType.Scanner:
                                     scanners.Add(device);
@@ -486,8 +484,7 @@ namespace GalveLix.ViewModel {
                         commParams = await finder.FindDevicesAsync();
                         if (commParams != null) {
                             comm = finder.Devices.First();
-                            var device = new DeviceViewModel() { Comm = comm, RemoteBpvMax = 0 };
-                            await device.SetDeviceDataAsync();
+                            var device = await DeviceViewModel.Create((DeviceComm)comm, DeviceViewModel.ConfigType(((DeviceComm)comm).Type), false);
                             switch (device.DeviceType) {
                                 case ConfigDeviceType.Scanner:
                                     scanners.Add(device);
@@ -506,11 +503,10 @@ namespace GalveLix.ViewModel {
                             devices.Add(device);
                             // After a normal device is found, the same port is probed again for a
                             // boot-mode unit.
-                            var bootComm = new BootComm(finder.PortName) { Progress = (progress) => ReportSerialProgress(progress) };
+                            var bootComm = new SerialBootComm(finder.PortName) { Progress = (progress) => ReportSerialProgress(progress) };
                             commParams = bootComm.FindSerial((int)RS485Port.Scanner);
                             if (commParams != null) {
-                                device = new DeviceViewModel() { Comm = bootComm, RemoteBpvMax = 0 };
-                                await device.SetDeviceDataAsync();
+                                device = await DeviceViewModel.Create(bootComm, DeviceViewModel.ConfigType(bootComm.Type), true);
                                 switch (device.DeviceType) {
                                     case ConfigDeviceType.Scanner:
                                         scanners.Add(device);

@@ -169,7 +169,7 @@ namespace GalveLix.ViewModel
 		private bool ConfirmUpdate(HexFile hexFile)
 		{
 			MessageViewModel message = new MessageViewModel(string.Format("You are about to replace the firmware version {0} with version {1} on device serial number {2}.{3}{3}Once begun, the operation should not be aborted as this may leave the device in an unusable state.{3}{3}Press \"OK\" to continue or \"Cancel\" to abort.",
-				Device.Updater.CurrentFirmware, hexFile.AppVersion, Device.SerialNumber, Environment.NewLine), "Confirm firmware update", MessageButton.OKCancel, MessageIcon.Question, false);
+				Device.Updater.CurrentFirmware, hexFile.AppVersion, Device.SerialNumber, Environment.NewLine), "Confirm firmware update", MessageButtons.OKCancel, MessageIcon.Question, false);
 			WindowController.Show(message, true);
 			return message.OK;
 		}
@@ -183,7 +183,7 @@ namespace GalveLix.ViewModel
 					"{2}{2}Press \"OK\" to continue or \"Cancel\" to abort.",
 					Devices.Count,
 					Devices.Count == 1 ? string.Empty : "s",
-					Environment.NewLine), "Confirm firmware update", MessageButton.OKCancel, MessageIcon.Question, false);
+					Environment.NewLine), "Confirm firmware update", MessageButtons.OKCancel, MessageIcon.Question, false);
 			WindowController.Show(message, true);
 			return message.OK;
 		}
@@ -212,7 +212,7 @@ namespace GalveLix.ViewModel
 					HexFile hexFile = new HexFile(dlg.FileName);
 					if (!hexFile.TargetCpu.HasValue || hexFile.M3AppSectors == null || hexFile.C28AppSectors == null)
 					{
-						WindowController.Show(new MessageViewModel(string.Format("{0} is not a valid Ixbelio FLASH file.", System.IO.Path.GetFileName(hexFile.FileName)), "Error", MessageButton.OK, MessageIcon.Error, false), true);
+						WindowController.Show(new MessageViewModel(string.Format("{0} is not a valid Ixbelio FLASH file.", System.IO.Path.GetFileName(hexFile.FileName)), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
 						return null;
 					}
 					// A device in boot mode has no running application to compare against, so only
@@ -221,7 +221,7 @@ namespace GalveLix.ViewModel
 					{
 						if (!(_device.Comm as BootComm).IsAppSupported(FirmwareVersion.DeviceTypeFromString(hexFile.AppFirmwareType)))
 						{
-							WindowController.Show(new MessageViewModel("The Ixbelio FLASH file is not the correct type for this hardware.", "Error", MessageButton.OK, MessageIcon.Error, false), true);
+							WindowController.Show(new MessageViewModel("The Ixbelio FLASH file is not the correct type for this hardware.", "Error", MessageButtons.OK, MessageIcon.Error, false), true);
 							return null;
 						}
 						return hexFile;
@@ -230,7 +230,7 @@ namespace GalveLix.ViewModel
 					{
 						if (Device.Updater.CurrentFirmware.Value.AppType != hexFile.AppFirmwareType)
 						{
-							WindowController.Show(new MessageViewModel("The Ixbelio FLASH file is not the correct type for this hardware.", "Error", MessageButton.OK, MessageIcon.Error, false), true);
+							WindowController.Show(new MessageViewModel("The Ixbelio FLASH file is not the correct type for this hardware.", "Error", MessageButtons.OK, MessageIcon.Error, false), true);
 							return null;
 						}
 
@@ -240,7 +240,7 @@ namespace GalveLix.ViewModel
 						{
 							if (Device.Updater.CurrentFirmware < new FirmwareVersion(2, 1, 0))
 							{
-								WindowController.Show(new MessageViewModel("This version of the firmware does not support updating.", "Error", MessageButton.OK, MessageIcon.Error, false), true);
+								WindowController.Show(new MessageViewModel("This version of the firmware does not support updating.", "Error", MessageButtons.OK, MessageIcon.Error, false), true);
 								return null;
 							}
 						}
@@ -253,7 +253,7 @@ namespace GalveLix.ViewModel
 							sb.AppendFormat("The version you are upgrading to, {0}, is older than the current version of the firmware, {1}.", hexFile.AppVersion.Value, Device.Updater.CurrentFirmware);
 							sb.AppendFormat("{0}Are you sure you want to update to an older version?", Environment.NewLine);
 							sb.AppendFormat("{0}{0}Press OK to continue or CANCEL to exit.", Environment.NewLine);
-							MessageViewModel message = new MessageViewModel(sb.ToString(), "Warning", MessageButton.OKCancel, MessageIcon.Warning, false);
+							MessageViewModel message = new MessageViewModel(sb.ToString(), "Warning", MessageButtons.OKCancel, MessageIcon.Warning, false);
 							WindowController.Show(message, true);
 							if (!message.OK)
 							{
@@ -266,7 +266,7 @@ namespace GalveLix.ViewModel
 							sb.AppendFormat("The version you are upgrading to is same as the current version of the firmware: {0}.", hexFile.AppVersion.Value);
 							sb.AppendFormat("{0}Are you sure you want to update to the same version?", Environment.NewLine);
 							sb.AppendFormat("{0}{0}Press OK to continue or CANCEL to exit.", Environment.NewLine);
-							MessageViewModel message = new MessageViewModel(sb.ToString(), "Warning", MessageButton.OKCancel, MessageIcon.Warning, false);
+							MessageViewModel message = new MessageViewModel(sb.ToString(), "Warning", MessageButtons.OKCancel, MessageIcon.Warning, false);
 							WindowController.Show(message, true);
 							if (!message.OK)
 							{
@@ -278,7 +278,7 @@ namespace GalveLix.ViewModel
 				}
 				catch (Exception)
 				{
-					WindowController.Show(new MessageViewModel(string.Format("{0} is not a valid Ixbelio FLASH file or could not be read.", System.IO.Path.GetFileName(dlg.FileName)), "Error", MessageButton.OK, MessageIcon.Error, false), true);
+					WindowController.Show(new MessageViewModel(string.Format("{0} is not a valid Ixbelio FLASH file or could not be read.", System.IO.Path.GetFileName(dlg.FileName)), "Error", MessageButtons.OK, MessageIcon.Error, false), true);
 					return null;
 				}
 			}

@@ -35,7 +35,7 @@ namespace GalveLix.ViewModel
 			// Coefficients are read only when the channel already holds an RTD; otherwise the
 			// defaults below are offered.
 			SensorType type = (await _comm.RepeatAsync(() => { return _comm.ReadDetailedSensorType(_chan); })).Value;
-			if (type.Class == SensorClass.RTD)
+			if (type.Class == SensorClass.Rtd)
 			{
 				// Coefficients can only be read in program mode, and normal mode is restored right
 				// after the read.

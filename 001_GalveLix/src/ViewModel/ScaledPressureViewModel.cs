@@ -58,7 +58,7 @@ namespace GalveLix.ViewModel
 			{
 				SerialNum = "";
 				this.PUnit = PressureUnit.Psi;
-				this.PType = PressureType.Gage;
+				this.PType = PressureType.Gauge;
 				Offset = 0;
 				// A zero sensitivity makes SetValues divide by zero unless the user enters a value
 				// first.

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace GalveLix.ViewModel
 {
 	using System.Windows.Input;
-	using Framework;
+	using Ixbelio.Framework;
 	using Ixbelio.WpfControls;
 	
 	/// <summary>
