@@ -20,7 +20,8 @@ namespace Ixbelio.DevicesAsync
             else
             {
                 addr = C28FlashSector.GetSectorStart(sector);
-                // C28 sizes are halved to count 16-bit words, for example 0x2000 becomes 0x1000.
+                // C28 sizes, in 16-bit words, are halved to count 32-bit words as M3 sizes do, for
+                // example 0x2000 becomes 0x1000.
                 size = C28FlashSector.GetSectorSize(sector) >> 1;
                 Command = CodeC28Erase;
             }

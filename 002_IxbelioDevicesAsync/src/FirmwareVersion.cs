@@ -15,7 +15,7 @@ namespace Ixbelio.DevicesAsync
             this.Minor = minor;
             this.Build = build;
             // An erased or blank subversion byte means there is none.
-            this.Subversion = char.IsLetterOrDigit(subversion) ? subversion : '\0';
+            this.Subversion = char.IsAsciiLetterOrDigit(subversion) ? subversion : '\0';
             this.AppType = appType ?? "";
         }
 

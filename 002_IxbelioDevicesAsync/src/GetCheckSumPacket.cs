@@ -20,7 +20,7 @@ namespace Ixbelio.DevicesAsync
             else
             {
                 addr = C28FlashSector.GetSectorStart(sector);
-                // C28 addresses count 16-bit words, so the size is halved.
+                // C28 addresses count 16-bit words; the size is halved to count 32-bit words.
                 size = C28FlashSector.GetSectorSize(sector) >> 1;
                 Command = CodeC28CheckSum;
             }

@@ -416,9 +416,7 @@ namespace Ixbelio.DevicesAsync
 								++eraseTryCount;
 							}
 
-							// The counter stops at five here, so this test never passes and a
-							// sector that cannot be erased is written again anyway.
-							if (eraseTryCount > 5)
+							if (eraseTryCount >= 5)
 							{
 								// FW update was OK before calling function, but error occured
 								this.OnUpdateEnded(false, "Could not properly erase the FLASH.", this.Progress, this.Total);
@@ -522,9 +520,7 @@ namespace Ixbelio.DevicesAsync
 				_bootComm = new SerialBootComm(serial, _comm.Address, BootDeviceType, _comm.Type);
 				int tries = 0;
 
-				// The post-increment leaves tries at 11 when all ten attempts time out, and
-				// success on the tenth attempt leaves it at 10, so that case also reports lost
-				// contact.
+				// The post-increment leaves tries at 11 only when all ten attempts time out.
 				while (tries++ < 10)
 				{
 					try
@@ -542,7 +538,7 @@ namespace Ixbelio.DevicesAsync
 					}
 				}
 
-				if (tries >= 10)
+				if (tries > 10)
 				{
 					// FW update was OK before calling function, but error occured
 					this.OnUpdateEnded(false, "Lost contact with the device.", this.Progress, this.Total);
