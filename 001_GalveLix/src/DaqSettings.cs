@@ -211,8 +211,8 @@ namespace GalveLix
             // Program mode is entered before any setting is written; the base and comm settings
             // are written inside it.
             await daqComm.RepeatAsync(() => daqComm.SetProgramMode());
-            await base.SetSettings(daqComm);
-            bool reset = await CommSettings.SetSettings(daqComm);
+            bool reset = await base.SetSettings(daqComm);
+            reset |= await CommSettings.SetSettings(daqComm);
 
             if (_sampleRateChanged)
                 await daqComm.RepeatAsync(() => daqComm.SetPressureSamplingRate(SampleRateInd));
@@ -226,8 +226,8 @@ namespace GalveLix
             {
                 try
                 {
-                    // Reset is requested only when the comm settings report that one is needed;
-                    // the value returned tells the caller a reset was attempted.
+                    // Reset is requested when the address or the comm settings need one; the
+                    // value returned tells the caller a reset was attempted.
                     await daqComm.RepeatAsync(() => daqComm.Reset(4000));
                 }
                 catch (DeviceResultException)

@@ -301,9 +301,11 @@ namespace GalveLix
                 return false;
             }
 
-            // Enum.Parse is outside the try block below, so an unknown type name throws
-            // ArgumentException from here.
-            ConfigDeviceType newType = (ConfigDeviceType)Enum.Parse(typeof(ConfigDeviceType), (string)typeEl);
+            ConfigDeviceType newType;
+            if (!Enum.TryParse((string)typeEl, out newType))
+            {
+                return false;
+            }
             if (newType != SettingsType)
             {
                 return null;
@@ -344,7 +346,7 @@ namespace GalveLix
             {
                 result = false;
             }
-            catch (ArgumentException)
+            catch (Exception e) when (e is ArgumentException || e is NullReferenceException)
             {
                 result = false;
             }

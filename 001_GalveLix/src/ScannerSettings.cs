@@ -1074,7 +1074,7 @@ namespace GalveLix
             {
                 return false;
             }
-            catch (ArgumentException)
+            catch (Exception e) when (e is ArgumentException || e is NullReferenceException)
             {
                 return false;
             }

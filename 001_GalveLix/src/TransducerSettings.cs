@@ -25,8 +25,8 @@ namespace GalveLix
         {
             // Program mode is entered before any setting is written.
             await comm.RepeatAsync(() => comm.SetProgramMode());
-            await base.SetSettings(comm);
-            bool reset = await CommSettings.SetSettings(comm);
+            bool reset = await base.SetSettings(comm);
+            reset |= await CommSettings.SetSettings(comm);
 
             if (reset)
             {

@@ -138,45 +138,6 @@ namespace Ixbelio.DevicesAsync
             return this.SetAsync("CHPN", channel, partNum);
         }
 
-        public async Task<DateTime> ReadManufactureDate(int channel)
-        {
-            return Protocol.ParseDate(await this.GetAsync("CHMANDATE", channel));
-        }
-
-        public async Task<DateTime> ReadCalibrationDate(int channel)
-        {
-            return Protocol.ParseDate(await this.GetAsync("CHCALDATE", channel));
-        }
-
-        public Task WriteCalibrationDate(int channel, DateTime date)
-        {
-            return this.SetAsync("CHCALDATE", channel, date);
-        }
-
-        public async Task<DateTime> ReadCalibrationDueDate(int channel)
-        {
-            return Protocol.ParseDate(await this.GetAsync("CHDUEDATE", channel));
-        }
-
-        public Task WriteCalibrationDueDate(int channel, DateTime date)
-        {
-            return this.SetAsync("CHDUEDATE", channel, date);
-        }
-
-        /// <summary>
-        /// User string num (0-3) of the channel's sensor; an unprogrammed one starts with character
-        /// 255.
-        /// </summary>
-        public Task<string> ReadUserString(int channel, int num)
-        {
-            return this.GetAsync("CHUSTR", channel, num);
-        }
-
-        public Task WriteUserString(int channel, int num, string text)
-        {
-            return this.SetAsync("CHUSTR", channel, num, text);
-        }
-
         #endregion
 
         #region Sensor type

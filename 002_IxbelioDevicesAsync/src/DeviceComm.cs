@@ -135,6 +135,53 @@ namespace Ixbelio.DevicesAsync
 
         #endregion
 
+        #region Module and channel items
+
+        /// <summary>
+        /// The dates and user strings of a scanner module or of the sensor on a DAQ channel, by
+        /// module or channel number.
+        /// </summary>
+        public async Task<DateTime> ReadManufactureDate(int number)
+        {
+            return Protocol.ParseDate(await this.GetAsync("MANDATE", number));
+        }
+
+        public async Task<DateTime> ReadCalibrationDate(int number)
+        {
+            return Protocol.ParseDate(await this.GetAsync("CALDATE", number));
+        }
+
+        public Task WriteCalibrationDate(int number, DateTime date)
+        {
+            return this.SetAsync("CALDATE", number, date);
+        }
+
+        public async Task<DateTime> ReadCalibrationDueDate(int number)
+        {
+            return Protocol.ParseDate(await this.GetAsync("DUEDATE", number));
+        }
+
+        public Task WriteCalibrationDueDate(int number, DateTime date)
+        {
+            return this.SetAsync("DUEDATE", number, date);
+        }
+
+        /// <summary>
+        /// User string num (0-3) of the module or channel; an unprogrammed one starts with
+        /// character 255.
+        /// </summary>
+        public Task<string> ReadUserString(int number, int num)
+        {
+            return this.GetAsync("MUSTR", number, num);
+        }
+
+        public Task WriteUserString(int number, int num, string text)
+        {
+            return this.SetAsync("MUSTR", number, num, text);
+        }
+
+        #endregion
+
         #region Units
 
         public async Task<PressureUnit> ReadPressureUnit()

@@ -456,44 +456,6 @@ namespace Ixbelio.DevicesAsync
             return this.GetAsync("MODSN", module);
         }
 
-        public async Task<DateTime> ReadManufactureDate(int module)
-        {
-            return Protocol.ParseDate(await this.GetAsync("MANDATE", module));
-        }
-
-        public async Task<DateTime> ReadCalibrationDate(int module)
-        {
-            return Protocol.ParseDate(await this.GetAsync("CALDATE", module));
-        }
-
-        public Task WriteCalibrationDate(int module, DateTime date)
-        {
-            return this.SetAsync("CALDATE", module, date);
-        }
-
-        public async Task<DateTime> ReadCalibrationDueDate(int module)
-        {
-            return Protocol.ParseDate(await this.GetAsync("DUEDATE", module));
-        }
-
-        public Task WriteCalibrationDueDate(int module, DateTime date)
-        {
-            return this.SetAsync("DUEDATE", module, date);
-        }
-
-        /// <summary>
-        /// User string num (0-3) of the module; an unprogrammed one starts with character 255.
-        /// </summary>
-        public Task<string> ReadUserString(int module, int num)
-        {
-            return this.GetAsync("MUSTR", module, num);
-        }
-
-        public Task WriteUserString(int module, int num, string text)
-        {
-            return this.SetAsync("MUSTR", module, num, text);
-        }
-
         #endregion
 
         #region Module ranges
