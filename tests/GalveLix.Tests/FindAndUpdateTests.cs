@@ -199,7 +199,8 @@ namespace GalveLix.Tests
                 sim.Find("20001").Silent = true;
                 var watch = Stopwatch.StartNew();
                 await Assert.ThrowsAsync<TimeoutException>(() => new EditEthernetScannerViewModel(scanner).InitializeAsync());
-                Assert.InRange(watch.ElapsedMilliseconds, 3 * 200, 3 * 200 + 1000);
+                // Three attempts of 200 ms each; a timer may fire a few ms early.
+                Assert.InRange(watch.ElapsedMilliseconds, 3 * 200 - 50, 3 * 200 + 1000);
             }
         }
 
