@@ -101,8 +101,7 @@ namespace Ixbelio.DevicesAsync
             get
             {
                 var found = Task.Run(() => this.SearchAsync()).GetAwaiter().GetResult();
-                return found.Select((d) => CreateComm(new UdpMultiClientLineStream(new UdpMultiClient(_hostIP), d.EndPoint, d.Mac, true), d.Type))
-                            .Where((c) => c != null).ToList();
+                return found.Select((d) => this.CreateComm(d, false, false, false) as DeviceComm).Where((c) => c != null).ToList();
             }
         }
 
@@ -149,7 +148,7 @@ namespace Ixbelio.DevicesAsync
         /// <summary>
         /// The comm class for a unit type on a UDP stream; null for an unknown type.
         /// </summary>
-        public static DeviceComm CreateComm(UdpMultiClientLineStream stream, DeviceType type)
+        private static DeviceComm CreateComm(UdpMultiClientLineStream stream, DeviceType type)
         {
             switch (type)
             {

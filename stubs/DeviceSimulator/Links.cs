@@ -11,6 +11,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Ixbelio.CommAsync;
 using Ixbelio.DevicesAsync;
 
 namespace DeviceSimulator
@@ -48,8 +49,7 @@ namespace DeviceSimulator
         /// </summary>
         public void AnswerFind(EndPoint to)
         {
-            var mac = string.Join("-", this.unit.Mac.GetAddressBytes().Select((b) => b.ToString("x2")));
-            var answer = Encoding.ASCII.GetBytes(this.unit.Type + " " + mac + "\r\n");
+            var answer = Encoding.ASCII.GetBytes(this.unit.Type + " " + this.unit.Mac.ToNiceString() + "\r\n");
             Socket socket;
             lock (this.sockets)
             {
