@@ -5,9 +5,9 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Windows;
 using System.Windows.Data;
+using Ixbelio.CommAsync;
 
 namespace GalveLix.View
 {
@@ -85,21 +85,7 @@ namespace GalveLix.View
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             var address = value as PhysicalAddress;
-            if (address == null)
-            {
-                return string.Empty;
-            }
-            var bytes = address.GetAddressBytes();
-            var text = new StringBuilder();
-            for (int i = 0; i < bytes.Length; i++)
-            {
-                if (i > 0)
-                {
-                    text.Append('-');
-                }
-                text.Append(bytes[i].ToString("X2", CultureInfo.InvariantCulture));
-            }
-            return text.ToString();
+            return address == null ? string.Empty : address.ToNiceString().ToUpperInvariant();
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
