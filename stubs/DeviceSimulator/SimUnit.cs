@@ -230,21 +230,30 @@ namespace DeviceSimulator
                 // coefficient count do not pick another value.
                 var count = words[0] == "CHCOEF" ? int.Parse(words[2]) : 0;
                 key = (words[0] == "CHDTYPE" ? "CHTYPE" : words[0]) + " " + words[1];
-                if (count > 0 && this.items.TryGetValue(key, out value))
+                if (words[0] == "CHCOEF" && this.items.TryGetValue(key, out value))
                 {
                     var coefs = value.Split(',');
                     return count <= coefs.Length ? string.Join(",", coefs.Take(count)) : "ERR only " + coefs.Length + " coefficients";
                 }
+            }
+            if (key == "RATES" && this.Kind == DeviceType.Scanner)
+            {
+                return string.Join(",", this.ScannerRates());
             }
             if (!this.items.TryGetValue(key, out value))
             {
                 return "ERR unknown item " + key;
             }
             string list;
+            if (key == "RATE" && this.Flash.ReadAppVersion() < ScannerComm.MinSamplingListVersion)
+            {
+                // Firmware without rate lists answers the index itself.
+                return value;
+            }
             if (Selections.TryGetValue(words[0], out list))
             {
                 // The value is the index that SET selected; the answer is that entry of the list.
-                var entries = Entries(this.items[string.Join(" ", new[] { list }.Concat(words.Skip(1)))]);
+                var entries = Entries(this.Get(string.Join(" ", new[] { list }.Concat(words.Skip(1)))));
                 var index = int.Parse(value);
                 if (index < 0 || index >= entries.Count)
                 {
@@ -318,10 +327,31 @@ namespace DeviceSimulator
                 if (this.items.ContainsKey(key))
                 {
                     this.items[key] = string.Join(" ", words.Skip(n));
+                    if (key == "RESPIP" || key == "STREAMIP")
+                    {
+                        // An address takes the place of broadcast.
+                        this.items[key.Replace("IP", "BC")] = "0";
+                    }
                     return Ok;
                 }
             }
             return "ERR unknown item " + rest;
+        }
+
+        /// <summary>
+        /// A scanner's rate list follows its speed (HILO, high when missing) and whether the
+        /// temperature is sampled every sample (TSAMPLE), as ScannerSettings chooses its table.
+        /// </summary>
+        private int[] ScannerRates()
+        {
+            string value;
+            ScannerTemperatureSamplingTime time;
+            var every = this.items.TryGetValue("TSAMPLE", out value) && Enum.TryParse(value, true, out time) && time == ScannerTemperatureSamplingTime.EverySampleTime;
+            if (!this.items.TryGetValue("HILO", out value) || value != "0")
+            {
+                return every ? ScannerComm.PressureSamplingRatesHiEvery : ScannerComm.PressureSamplingRatesHi;
+            }
+            return every ? ScannerComm.PressureSamplingRatesLoEvery : ScannerComm.PressureSamplingRatesLo;
         }
 
         /// <summary>

@@ -186,6 +186,7 @@ namespace GalveLix.Tests
         [InlineData("Pressure,Gauge,PC,1", "74|True")]
         [InlineData("Pressure,Gauge,PC,4", "74|True")]
         [InlineData("Rtd,Humidity,PC,0", "7|False")]
+        [InlineData("Analog,Gauge,PC,", "0|False")]
         public async Task TheChannelsTypeDecidesWhatAKoefFileHolds(string type, string expected)
         {
             using (Start(PressureSensor + "\nCHTYPE 0 = " + type))

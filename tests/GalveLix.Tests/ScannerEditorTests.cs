@@ -93,6 +93,54 @@ namespace GalveLix.Tests
         }
 
         [Theory]
+        [InlineData("Scanner 2.6.0", "False|EverySampleTime|1|20")]
+        [InlineData("Scanner 1.9.0", "True|EverySampleTime|10|200")]
+        public async Task AFreshEditorReadsTheRateListOfTheSpeedAndTemperatureSamplingWritten(string firmware, string expected)
+        {
+            using (var sim = Simulation.Start(Units.Text(Units.Ethernet("scanner", 13, firmware, "60005"))))
+            {
+                var editor = new EditEthernetScannerViewModel((await FindAsync("60005"))["60005"]);
+                await editor.InitializeAsync();
+                var settings = editor.ScannerSettings;
+                Assert.Equal(100, settings.SampleRates[settings.SampleRateInd]);
+
+                // Firmware before rate lists has one speed and one table.
+                settings.HighSpeedMode = false;
+                settings.TemperatureSamplingTime = ScannerTemperatureSamplingTime.EverySampleTime;
+                settings.SampleRateInd = 19;
+                Assert.True(settings.VerifySettings());
+                await settings.SetSettings(editor.Device.Comm);
+
+                editor = new EditEthernetScannerViewModel((await FindAsync("60005"))["60005"]);
+                await editor.InitializeAsync();
+                settings = editor.ScannerSettings;
+                Assert.Equal(expected, string.Join("|", settings.HighSpeedMode, settings.TemperatureSamplingTime, settings.SampleRates[0], settings.SampleRates[settings.SampleRateInd]));
+            }
+        }
+
+        [Fact]
+        public async Task AnAddressWrittenInPlaceOfBroadcastEndsBroadcast()
+        {
+            using (var sim = Simulation.Start(Units.Text(Units.Ethernet("scanner", 14, "Scanner 2.6.0", "60006", "RESPIP = 10.1.2.3\nRESPBC = 1\nSTREAMBC = 1"))))
+            {
+                var editor = new EditEthernetScannerViewModel((await FindAsync("60006"))["60006"]);
+                await editor.InitializeAsync();
+                var ethernet = (EthernetSettings)editor.ScannerSettings.CommSettings;
+                Assert.True(ethernet.ResponseBroadcast && ethernet.StreamBroadcast);
+
+                ethernet.ResponseBroadcast = false;
+                ethernet.StreamBroadcast = false;
+                ethernet.StreamIP = IPAddress.Parse("10.1.2.4");
+                Assert.True(await editor.ScannerSettings.SetSettings(editor.Device.Comm));
+
+                editor = new EditEthernetScannerViewModel((await FindAsync("60006"))["60006"]);
+                await editor.InitializeAsync();
+                ethernet = (EthernetSettings)editor.ScannerSettings.CommSettings;
+                Assert.Equal("True|10.1.2.3|True|10.1.2.4", string.Join("|", ethernet.ManualResponseIP, ethernet.ResponseIP, ethernet.ManualStreamEndPoint, ethernet.StreamIP));
+            }
+        }
+
+        [Theory]
         [InlineData(false, "9600|Even|Two|57600|None|One||")]
         [InlineData(true, "19200|None|One|9600|Even|Two|38400|Two")]
         public async Task SerialEditorWritesThePortSettingsOfASingleAndADualPortUnit(bool dual, string expected)
