@@ -325,8 +325,9 @@ namespace GalveLix
                 // The values are assigned through the properties, so each one that differs from
                 // the current value raises its change flag and is sent by the next SetSettings.
                 // The conversion to uint throws FormatException for non-numeric text. A missing
-                // element throws ArgumentNullException, which the ArgumentException handler
-                // catches. The narrowing cast is unchecked by default, so 300 becomes 44.
+                // element throws ArgumentNullException, a missing section or unit text
+                // NullReferenceException; both give false. The narrowing cast is unchecked by
+                // default, so 300 becomes 44.
                 Address = (byte)(uint)options.Element(AddressXName);
                 string s1 = (string)options.Element(PressureUnitXName);
                 string s2 = (string)options.Element(TemperatureUnitXName);

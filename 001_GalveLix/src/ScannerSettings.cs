@@ -929,9 +929,9 @@ namespace GalveLix
             try
             {
                 var options = doc.Root.Element(ScannerSettings.OptionsXName);
-                // Mode, stream format and timestamp are stored as display strings. A string that
-                // is not found makes the load fail with false. Earlier properties may already have
-                // been assigned by then.
+                // Mode, temperature sampling, stream format and timestamp are stored as display
+                // strings. A string that is not found makes the load fail with false. Earlier
+                // properties may already have been assigned by then.
                 int m = Array.IndexOf(ScannerComm.Modes, (string)options.Element(ScannerSettings.ModeXName));
 
                 if (m < 0)
@@ -963,7 +963,14 @@ namespace GalveLix
                     }
                 }
 
-                this.TemperatureSamplingTime = ScannerComm.StringToTemperatureSamplingTime((string)options.Element(ScannerSettings.TemperatureSamplingXName)).Value;
+                var time = ScannerComm.StringToTemperatureSamplingTime((string)options.Element(ScannerSettings.TemperatureSamplingXName));
+
+                if (time == null)
+                {
+                    return false;
+                }
+
+                this.TemperatureSamplingTime = time.Value;
 
                 int stream = Array.IndexOf(ScannerComm.StreamFormats, (string)options.Element(ScannerSettings.FormatXName));
 

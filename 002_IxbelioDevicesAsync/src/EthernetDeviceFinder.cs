@@ -54,6 +54,7 @@ namespace Ixbelio.DevicesAsync
         private readonly bool _keepOpen;
         private readonly EthernetSearchParams _params;
         private UdpMultiClient _client;
+        private List<FoundEthernetDevice> _found = new List<FoundEthernetDevice>();
 
         public EthernetDeviceFinder(EthernetNetworkInfo info)
             : this(info.Address, false)
@@ -71,7 +72,7 @@ namespace Ixbelio.DevicesAsync
             _keepOpen = keepOpen;
             _params = new EthernetSearchParams()
             {
-                Retries = 1,
+                Retries = 3,
                 PortNumber = DiscoveryPort,
                 Address = EthernetNetworkInfo.GetLocalIPAddresses().Where((i) => i.Address.Equals(hostIP))
                                              .SelectMany((i) => i.Broadcasts).FirstOrDefault() ?? IPAddress.Broadcast
@@ -84,24 +85,23 @@ namespace Ixbelio.DevicesAsync
         }
 
         /// <summary>
-        /// Gives the parameters the search broadcasts with; the search itself runs when Devices is
-        /// enumerated.
+        /// Broadcasts the search with the finder's parameters, off the caller's thread, and gives
+        /// those parameters once the answers are in.
         /// </summary>
-        public Task<EthernetSearchParams> FindDevicesAsync()
+        public async Task<EthernetSearchParams> FindDevicesAsync()
         {
-            return Task.FromResult(_params);
+            _found = await Task.Run(() => this.SearchAsync());
+            return _params;
         }
 
         /// <summary>
-        /// Broadcasts the search with the current parameters and gives a comm for each unit that
-        /// answers, each on a socket of its own.
+        /// A comm for each unit the last FindDevicesAsync found, each on a socket of its own.
         /// </summary>
         public IEnumerable<DeviceComm> Devices
         {
             get
             {
-                var found = Task.Run(() => this.SearchAsync()).GetAwaiter().GetResult();
-                return found.Select((d) => this.CreateComm(d, false, false, false) as DeviceComm).Where((c) => c != null).ToList();
+                return _found.Select((d) => this.CreateComm(d, false, false, false) as DeviceComm).Where((c) => c != null).ToList();
             }
         }
 

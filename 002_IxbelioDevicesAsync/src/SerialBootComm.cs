@@ -55,7 +55,7 @@ namespace Ixbelio.DevicesAsync
                 this.AppType = GetAppType(type);
                 return new SerialCommParams(stream.PortName, stream.BaudRate, stream.Parity, stream.StopBits);
             }
-            catch (Exception e) when (e is TimeoutException || e is DeviceResultException || e is FormatException || e is ArgumentException)
+            catch (Exception e) when (e is TimeoutException || e is DeviceResultException || e is FormatException || e is ArgumentException || e is UnauthorizedAccessException)
             {
                 return null;
             }

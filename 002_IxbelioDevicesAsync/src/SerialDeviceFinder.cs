@@ -51,7 +51,7 @@ namespace Ixbelio.DevicesAsync
                     {
                         type = await Protocol.ReadTypeAsync(stream);
                     }
-                    catch (Exception e) when (e is TimeoutException || e is DeviceResultException || e is ArgumentException)
+                    catch (Exception e) when (e is TimeoutException || e is DeviceResultException || e is ArgumentException || e is UnauthorizedAccessException)
                     {
                         continue;
                     }

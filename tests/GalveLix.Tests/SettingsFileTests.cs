@@ -139,6 +139,7 @@ namespace GalveLix.Tests
         [InlineData("General/IENAKey", null, false)]
         [InlineData("Scanner/StreamFormat", "Morse", false)]
         [InlineData("Scanner/TimeStamp", null, false)]
+        [InlineData("Scanner/TemperatureTime", "Hourly", false)]
         [InlineData("Ethernet", null, false)]
         [InlineData("Ethernet/IPAddress", "127.0.0.300", false)]
         [InlineData("Scanner/PurgePin", null, true)]

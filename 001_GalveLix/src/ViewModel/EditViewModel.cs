@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace GalveLix.ViewModel
@@ -111,7 +112,7 @@ namespace GalveLix.ViewModel
         #region Commands
         /// <summary>
         /// FromXml returns null when the file is for another device type and false when the file
-        /// cannot be read as settings. XML parse errors from XDocument.Load are not caught here.
+        /// cannot be read as settings; a file that is not XML counts as false.
         /// </summary>
         private void Load() {
             var dlg = WindowController.CreateFileDialog(FileDialogType.Open);
@@ -129,8 +130,13 @@ namespace GalveLix.ViewModel
                 // Remembers the chosen folder so that the next Open or Save dialog starts there.
                 Properties.Settings.Default.KfgPath = Path.GetDirectoryName(dlg.FileName);
                 Properties.Settings.Default.Save();
-                XDocument kfg = XDocument.Load(dlg.FileName);
-                result = Settings.FromXml(kfg);
+                try {
+                    XDocument kfg = XDocument.Load(dlg.FileName);
+                    result = Settings.FromXml(kfg);
+                }
+                catch (XmlException) {
+                    result = false;
+                }
                 if (result == null) {
                     WindowController.Show(new MessageViewModel("The configuration file is not the correct device type", "Error", MessageButtons.OK, MessageIcon.Error));
                     return;
