@@ -12,18 +12,15 @@ namespace Ixbelio.DevicesAsync
             uint size;
             if (core == Core.M3)
             {
-                // The sector letter is turned into an index counted from 'A', and the size is
-                // taken as the distance from the next lower index down to this one's start.
-                addr = M3FlashSector.GetSectorAddress(cpu, sector - 'A');
-                size = M3FlashSector.GetSectorAddress(cpu, (sector - 'A') - 1) -
-                       addr;
+                // The same sector start and size, in 32-bit words, as GetCheckSumPacket sends.
+                addr = M3FlashSector.GetSectorStart(cpu, sector);
+                size = M3FlashSector.GetSectorSize(cpu, sector) >> 2;
                 Command = CodeM3CheckSum;
             }
             else
             {
-                addr = C28FlashSector.SectorAddresses[sector - 'A'];
-                size = C28FlashSector.SectorAddresses[(sector - 'A') - 1] -
-                       addr;
+                addr = C28FlashSector.GetSectorStart(sector);
+                size = C28FlashSector.GetSectorSize(sector) >> 1;
                 Command = CodeC28CheckSum;
             }
 

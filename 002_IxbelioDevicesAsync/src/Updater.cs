@@ -58,12 +58,21 @@ namespace Ixbelio.DevicesAsync
 			}
 		}
 
+		private bool _ended;
+
 		/// <summary>
 		/// Disposes the UDP multi-client before raising the event, so every end of the update,
-		/// success or failure, releases the Ethernet link.
+		/// success or failure, releases the Ethernet link. Only the first end of an update is
+		/// raised.
 		/// </summary>
 		private void OnUpdateEnded(bool? success, string message, int progress, int total)
 		{
+			if (_ended)
+			{
+				return;
+			}
+			_ended = true;
+
 			if (_bootComm != null)
 			{
 				if (_bootComm.Stream is UdpMultiClientLineStream)
@@ -276,7 +285,7 @@ namespace Ixbelio.DevicesAsync
 					++eraseTryCount;
 				}
 
-				if (eraseTryCount >= 5)
+				if (stat != Updater.ErrorOK)
 				{
 					// FW update was OK before calling function, but error occured
 					this.OnUpdateEnded(false, "Could not properly erase the FLASH.", this.Progress, this.Total);
@@ -354,8 +363,6 @@ namespace Ixbelio.DevicesAsync
 								uint ret = await this.WriteFlash(section.Address, section.Data, core);
 
 
-								// Any status not listed here leaves sectionNum unchanged, so the
-								// same section is sent again with no retry limit.
 								switch (ret)
 								{
 									case Updater.ErrorOK:
@@ -364,10 +371,11 @@ namespace Ixbelio.DevicesAsync
 										break;
 									case Updater.ErrorTimeout:
 									case Updater.ErrorChecksum:
-										// Timeouts and checksum errors resend the same section
-										// without advancing; the counter is reset only when a
-										// sector restarts, so up to seven resends are allowed per
-										// pass.
+									default:
+										// Timeouts, checksum errors and any other status resend the
+										// same section without advancing; the counter is reset only
+										// when a sector restarts, so up to seven resends are allowed
+										// per pass.
 										if (timeoutTryCount > 5)
 										{
 											// FW update was OK before calling function, but error occured
@@ -416,7 +424,7 @@ namespace Ixbelio.DevicesAsync
 								++eraseTryCount;
 							}
 
-							if (eraseTryCount >= 5)
+							if (stat != Updater.ErrorOK)
 							{
 								// FW update was OK before calling function, but error occured
 								this.OnUpdateEnded(false, "Could not properly erase the FLASH.", this.Progress, this.Total);
@@ -824,9 +832,12 @@ namespace Ixbelio.DevicesAsync
 				return false;
 			}
 
-			// The result is ignored; if writing fails, the update ended event has already been
-			// raised but the sequence continues.
-			await this.WriteSectors(C28FlashSector.AppSectors, CodeSector.C28App);
+			stat = await this.WriteSectors(C28FlashSector.AppSectors, CodeSector.C28App);
+
+			if (!stat)
+			{
+				return false;
+			}
 
 			stat = await this.Stop(Core.C28);
 
@@ -843,7 +854,11 @@ namespace Ixbelio.DevicesAsync
 			}
 
 			section = _hexFile.M3AppSectors[sectorNum].Sections[4];
-			await this.WriteFlash(section.Address, section.Data, Core.M3);
+			if (await this.WriteFlash(section.Address, section.Data, Core.M3) != Updater.ErrorOK)
+			{
+				this.OnUpdateEnded(false, "Error encountered while finishing writing Flash memory.  You're device may have been left in a non-operational state..", this.Progress, this.Total);
+				return false;
+			}
 
 			stat = await this.Stop(Core.M3);
 
@@ -865,7 +880,7 @@ namespace Ixbelio.DevicesAsync
 
 				await this.Reset();
 
-				this.OnUpdateEnded(true, "Success!", this.Progress, this.Total);
+				this.OnProgressChanged(null, "Success!", this.Progress, this.Total);
 				return true;
 			}
 			else
@@ -890,6 +905,7 @@ namespace Ixbelio.DevicesAsync
 		public async Task UpdateFirmware()
 		{
 			this.Progress = 0;
+			_ended = false;
 			// Total starts at the application section count; UpdateBootLoader adds to it only when
 			// the boot loader is replaced.
 			this.Total = _hexFile.NumFullAppSections;

@@ -99,6 +99,11 @@ namespace DeviceSimulator
         /// </summary>
         public uint EraseError { get; set; }
 
+        /// <summary>
+        /// Failure switch: when not 0, every Write frame answers this status and writes nothing.
+        /// </summary>
+        public uint WriteError { get; set; }
+
         public string SerialNumber => this.GetItem("SN");
 
         public PhysicalAddress Mac => PhysicalAddress.Parse((this.GetItem("MAC") ?? "").ToUpperInvariant());
@@ -439,7 +444,7 @@ namespace DeviceSimulator
                         return !started ? Updater.ErrorState : unit.EraseError != 0 ? unit.EraseError : unit.Flash.Erase(core, address, size);
                     case CodeM3Write:
                     case CodeC28Write:
-                        return !started ? Updater.ErrorState : unit.Flash.Write(core, address, frame.Skip(16).Take(16).ToArray());
+                        return !started ? Updater.ErrorState : unit.WriteError != 0 ? unit.WriteError : unit.Flash.Write(core, address, frame.Skip(16).Take(16).ToArray());
                     case CodeM3CheckSum:
                     case CodeC28CheckSum:
                         return !started ? Updater.ErrorState : unit.Flash.CheckSum(core, address, size);

@@ -90,6 +90,7 @@ namespace GalveLix.Tests
                 Assert.Contains(events, (e) => e.Message.StartsWith("Writing FLASH sector M3:M", StringComparison.Ordinal));
                 Assert.Contains(events, (e) => e.Message.StartsWith("Writing FLASH sector C28:A", StringComparison.Ordinal));
                 Assert.DoesNotContain(events, (e) => e.Success == false);
+                Assert.Single(events, (e) => e.Success != null);
                 Assert.Equal("Firmware successfully updated to version Scanner 2.7.0", events.Last().Message);
                 var after = await Units.FindEthernetAsync("20001");
                 Assert.Equal((false, "Scanner 2.7.0"), (after.IsBoot, after.Firmware.ToString()));
@@ -204,27 +205,59 @@ namespace GalveLix.Tests
             }
         }
 
-        [Fact]
-        public async Task AnEraseTheUnitRefusesEndsTheUpdateAsFailed()
+        [Theory]
+        [InlineData(int.MaxValue, false, "Could not properly erase the FLASH.")]
+        [InlineData(5, true, "Firmware successfully updated to version Scanner 2.7.0")] // the fifth retry erases
+        public async Task AnEraseTheUnitRefusesEndsTheUpdateAsFailed(int refused, bool success, string end)
         {
             using (var sim = Simulation.Start(Units.Text(Units.Ethernet("scanner", 2, "Scanner 2.6.0", "20001"))))
             using (var kufl = Kufl("Scanner", 7, 1))
             {
                 var updater = new Updater((await Units.FindEthernetAsync("20001")).Comm, new HexFile(kufl.Write()));
                 // The boot loader's sector is erased and then written twice: the second write
-                // restarts the sector, and that erase is refused.
+                // restarts the sector, and the first erases of that restart, each announced, are
+                // refused.
+                var erases = -1;
                 updater.ProgressChanged += (s, e) =>
                 {
                     if (e.Message == "Writing FLASH sector M3:E")
                     {
-                        sim.Units[0].EraseError = Updater.ErrorState;
+                        erases = 0;
+                    }
+                    else if (erases >= 0 && e.Message == "Erasing FLASH sector M3:E")
+                    {
+                        sim.Units[0].EraseError = ++erases <= refused ? Updater.ErrorState : 0;
                     }
                 };
 
                 var events = await Units.UpdateAsync(updater);
 
-                Assert.Equal("Could not properly erase the FLASH.", events.First((e) => e.Success != null).Message);
-                Assert.DoesNotContain(events, (e) => e.Success == true);
+                Assert.Equal((success, end), (events.Last().Success.Value, events.Last().Message));
+                Assert.Single(events, (e) => e.Success != null);
+            }
+        }
+
+        [Theory]
+        [InlineData("Writing FLASH sector C28:", "Lost communications with the device.")]
+        [InlineData("Releasing C28 FLASH pump", "Error encountered while finishing writing Flash memory.  You're device may have been left in a non-operational state..")]
+        public async Task AWriteTheUnitRefusesEndsTheUpdateAsFailedThere(string from, string end)
+        {
+            using (var sim = Simulation.Start(Units.Text(Units.Ethernet("scanner", 2, "Scanner 2.6.0", "20001"))))
+            using (var kufl = Kufl("Scanner", 7))
+            {
+                var updater = new Updater((await Units.FindEthernetAsync("20001")).Comm, new HexFile(kufl.Write()));
+                updater.ProgressChanged += (s, e) =>
+                {
+                    if (e.Message.StartsWith(from, StringComparison.Ordinal))
+                    {
+                        sim.Units[0].WriteError = Updater.ErrorState;
+                    }
+                };
+
+                var events = await Units.UpdateAsync(updater);
+
+                // The end is the last event: nothing more is written after it.
+                Assert.Equal((false, end), (events.Last().Success.Value, events.Last().Message));
             }
         }
     }
