@@ -299,7 +299,7 @@ namespace GalveLix
             {
                 return false;
             }
-            catch (System.ArgumentException)
+            catch (System.Exception e) when (e is System.ArgumentException || e is System.NullReferenceException)
             {
                 return false;
             }

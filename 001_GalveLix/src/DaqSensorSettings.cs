@@ -545,61 +545,66 @@ namespace GalveLix
 			}
 		}
         /// <summary>
-        /// The unit is put in program mode before any write and returned to normal mode afterwards.
-        /// If a write throws, SetNormalMode is never reached. The changed flags are not cleared
-        /// here, so calling this again rewrites the same fields.
+        /// The unit is put in program mode before any write and returned to normal mode afterwards,
+        /// also when a write throws. The changed flags are not cleared here, so calling this again
+        /// rewrites the same fields.
         /// </summary>
         public virtual async Task SetSettings()
         {
             await _comm.RepeatAsync(() => (_comm.SetProgramMode()));
 
-            if (_calDateChanged)
+            try
             {
-                await _comm.RepeatAsync(() => (_comm.WriteCalibrationDate(ChannelNum, CalDate)));
-            }
-            if (_dueDateChanged)
-            {
-                await _comm.RepeatAsync(() => (_comm.WriteCalibrationDueDate(ChannelNum, DueDate)));
-            }
-            if (_offsetChanged)
-            {
-                await _comm.RepeatAsync(() => (_comm.SetSensorOffset(ChannelNum, Offset)));
-            }
-            if (_slopeChanged)
-            {
-                await _comm.RepeatAsync(() => (_comm.SetSensorSlope(ChannelNum, Slope)));
-            }
-            if (_string0Changed)
-            {
-                await _comm.RepeatAsync(() => (_comm.WriteUserString(ChannelNum, 0, String0)));
-            }
-            if (_string1Changed)
-            {
-                await _comm.RepeatAsync(() => (_comm.WriteUserString(ChannelNum, 1, String1)));
-            }
-            if (_string2Changed)
-            {
-                await _comm.RepeatAsync(() => (_comm.WriteUserString(ChannelNum, 2, String2)));
-            }
-            if (_string3Changed)
-            {
-                await _comm.RepeatAsync(() => (_comm.WriteUserString(ChannelNum, 3, String3)));
-            }
-            // A non-pressure class writes the voltage range. An RTD channel with _rangeChanged set
-            // would also take this path.
-            if (_rangeChanged)
-            {
-                if (SensorClass == SensorClass.Pressure)
+                if (_calDateChanged)
                 {
-                    await _comm.RepeatAsync(() => (_comm.SetSensorActivePRange(ChannelNum, RangeNum)));
+                    await _comm.RepeatAsync(() => (_comm.WriteCalibrationDate(ChannelNum, CalDate)));
                 }
-                else
+                if (_dueDateChanged)
                 {
-                    await _comm.RepeatAsync(() => (_comm.SetChanActiveVRange(ChannelNum, RangeNum)));
+                    await _comm.RepeatAsync(() => (_comm.WriteCalibrationDueDate(ChannelNum, DueDate)));
+                }
+                if (_offsetChanged)
+                {
+                    await _comm.RepeatAsync(() => (_comm.SetSensorOffset(ChannelNum, Offset)));
+                }
+                if (_slopeChanged)
+                {
+                    await _comm.RepeatAsync(() => (_comm.SetSensorSlope(ChannelNum, Slope)));
+                }
+                if (_string0Changed)
+                {
+                    await _comm.RepeatAsync(() => (_comm.WriteUserString(ChannelNum, 0, String0)));
+                }
+                if (_string1Changed)
+                {
+                    await _comm.RepeatAsync(() => (_comm.WriteUserString(ChannelNum, 1, String1)));
+                }
+                if (_string2Changed)
+                {
+                    await _comm.RepeatAsync(() => (_comm.WriteUserString(ChannelNum, 2, String2)));
+                }
+                if (_string3Changed)
+                {
+                    await _comm.RepeatAsync(() => (_comm.WriteUserString(ChannelNum, 3, String3)));
+                }
+                // A non-pressure class writes the voltage range. An RTD channel with _rangeChanged set
+                // would also take this path.
+                if (_rangeChanged)
+                {
+                    if (SensorClass == SensorClass.Pressure)
+                    {
+                        await _comm.RepeatAsync(() => (_comm.SetSensorActivePRange(ChannelNum, RangeNum)));
+                    }
+                    else
+                    {
+                        await _comm.RepeatAsync(() => (_comm.SetChanActiveVRange(ChannelNum, RangeNum)));
+                    }
                 }
             }
-
-            await _comm.RepeatAsync(() => (_comm.SetNormalMode()));
+            finally
+            {
+                await _comm.RepeatAsync(() => (_comm.SetNormalMode()));
+            }
 		}
 
 		/// <summary>

@@ -177,17 +177,19 @@ namespace GalveLix
 
             try
             {
-                // A missing KDAQ element or child gives null here; the string casts then yield
-                // null and IndexOf returns -1, so the method returns false, but a missing
-                // PressureRate element throws from the int cast.
+                // A missing KDAQ element or child gives false: the string casts of a missing child
+                // yield null and IndexOf returns -1, a missing KDAQ element throws
+                // NullReferenceException and a missing PressureRate element throws from the int
+                // cast.
                 XElement options = doc.Root.Element(OptionsXName);
                 int ind = Array.IndexOf(TransducerComm.Modes, (string) options.Element(ModeXName));
                 if (ind < 0)
                     return false;
                 Mode = (DaqMode) ind;
-                // Not checked against SampleRates_kHz, so an out-of-range index from the file is
-                // accepted as is.
+                // Once the unit's rates are read, an index beyond its list gives false.
                 SampleRateInd = (int) options.Element(PressureSamplingXName);
+                if (SampleRates_kHz != null && (SampleRateInd < 0 || SampleRateInd >= SampleRates_kHz.Count))
+                    return false;
                 int ind2 = Array.IndexOf(DaqComm.StreamFormats, (string) options.Element(FormatXName));
                 if (ind2 < 0)
                     return false;
@@ -197,7 +199,7 @@ namespace GalveLix
             {
                 return false;
             }
-            catch (ArgumentException)
+            catch (Exception e) when (e is ArgumentException || e is NullReferenceException)
             {
                 return false;
             }

@@ -336,6 +336,7 @@ namespace GalveLix {
                 _streamBroadcastChanged = true;
                 NotifyPropertyChanged("StreamBroadcast");
                 NotifyPropertyChanged("ManualStreamEndPoint");
+                NotifyPropertyChanged("StaticMacEnabled");
                 // A broadcast stream cannot also target a static MAC, so choosing broadcast
                 // switches the MAC option off. This goes through the property and sets
                 // _streamToMacChanged.
@@ -600,8 +601,8 @@ namespace GalveLix {
                     });
                 }
             }
-            // Every branch ends by writing a MAC, so the static MAC is cleared whenever streaming
-            // goes to the sender or to broadcast.
+            // Every branch ends by writing a MAC where the firmware has the command, so the static
+            // MAC is cleared whenever streaming goes to the sender or to broadcast.
             if (_streamToSenderChanged || _streamBroadcastChanged || _streamIPChanged || _streamPortChanged || _streamMacChanged || _streamToMacChanged) {
                 reset = true;
                 if (_streamToSender) {
@@ -611,9 +612,11 @@ namespace GalveLix {
                     await ethernetComm.Stream.RepeatAsync(() => {
                         return EthernetCommands.SetStreamPort(ethernetComm, 0);
                     });
-                    await ethernetComm.Stream.RepeatAsync(() => {
-                        return EthernetCommands.WriteStreamingMacAddress(ethernetComm, ZeroMac);
-                    });
+                    if (HasStreamToMac) {
+                        await ethernetComm.Stream.RepeatAsync(() => {
+                            return EthernetCommands.WriteStreamingMacAddress(ethernetComm, ZeroMac);
+                        });
+                    }
                 } else if (_streamBroadcast) {
                     await ethernetComm.Stream.RepeatAsync(() => {
                         return EthernetCommands.SetStreamBroadcast(ethernetComm, true);
@@ -621,9 +624,11 @@ namespace GalveLix {
                     await ethernetComm.Stream.RepeatAsync(() => {
                         return EthernetCommands.SetStreamPort(ethernetComm, StreamPort);
                     });
-                    await ethernetComm.Stream.RepeatAsync(() => {
-                        return EthernetCommands.WriteStreamingMacAddress(ethernetComm, ZeroMac);
-                    });
+                    if (HasStreamToMac) {
+                        await ethernetComm.Stream.RepeatAsync(() => {
+                            return EthernetCommands.WriteStreamingMacAddress(ethernetComm, ZeroMac);
+                        });
+                    }
                 } else {
                     await ethernetComm.Stream.RepeatAsync(() => {
                         return EthernetCommands.SetStreamAddress(ethernetComm, StreamIP);
@@ -631,9 +636,11 @@ namespace GalveLix {
                     await ethernetComm.Stream.RepeatAsync(() => {
                         return EthernetCommands.SetStreamPort(ethernetComm, StreamPort);
                     });
-                    await ethernetComm.Stream.RepeatAsync(() => {
-                        return EthernetCommands.WriteStreamingMacAddress(ethernetComm, (StreamToMac && !StreamIP.Equals(IPAddress.Broadcast)) ? StreamMac : ZeroMac);
-                    });
+                    if (HasStreamToMac) {
+                        await ethernetComm.Stream.RepeatAsync(() => {
+                            return EthernetCommands.WriteStreamingMacAddress(ethernetComm, (StreamToMac && !StreamIP.Equals(IPAddress.Broadcast)) ? StreamMac : ZeroMac);
+                        });
+                    }
                 }
             }
             if (_ptpVersionChanged) {

@@ -317,42 +317,47 @@ namespace GalveLix
         /// </summary>
         public virtual async Task SetSettings()
         {
-            // Every write happens between program mode and the return to normal mode; if one write
-            // throws, SetNormalMode is not reached.
+            // Every write happens between program mode and the return to normal mode, which
+            // follows even when a write throws.
             await _comm.RepeatAsync(() => _comm.SetProgramMode());
 
-            if (_rangeChanged)
+            try
             {
-                await _comm.RepeatAsync(() => _comm.SetCurrentRange(_moduleNum, RangeNum));
+                if (_rangeChanged)
+                {
+                    await _comm.RepeatAsync(() => _comm.SetCurrentRange(_moduleNum, RangeNum));
+                }
+                if (_calDateChanged)
+                {
+                    await _comm.RepeatAsync(() => _comm.WriteCalibrationDate(_moduleNum, CalDate));
+                }
+                if (_dueDateChanged)
+                {
+                    await _comm.RepeatAsync(() => _comm.WriteCalibrationDueDate(_moduleNum, DueDate));
+                }
+                if (_string0Changed)
+                {
+                    await _comm.RepeatAsync(() => _comm.WriteUserString(_moduleNum, 0, String0));
+                }
+                if (_string1Changed)
+                {
+                    await _comm.RepeatAsync(() => _comm.WriteUserString(_moduleNum, 1, String1));
+                }
+                if (_string2Changed)
+                {
+                    await _comm.RepeatAsync(() => _comm.WriteUserString(_moduleNum, 2, String2));
+                }
+                if (_string3Changed)
+                {
+                    await _comm.RepeatAsync(() => _comm.WriteUserString(_moduleNum, 3, String3));
+                }
             }
-            if (_calDateChanged)
+            finally
             {
-                await _comm.RepeatAsync(() => _comm.WriteCalibrationDate(_moduleNum, CalDate));
+                // Leaving program mode last returns the scanner to normal operation after all
+                // edits are sent.
+                await _comm.RepeatAsync(() => _comm.SetNormalMode());
             }
-            if (_dueDateChanged)
-            {
-                await _comm.RepeatAsync(() => _comm.WriteCalibrationDueDate(_moduleNum, DueDate));
-            }
-            if (_string0Changed)
-            {
-                await _comm.RepeatAsync(() => _comm.WriteUserString(_moduleNum, 0, String0));
-            }
-            if (_string1Changed)
-            {
-                await _comm.RepeatAsync(() => _comm.WriteUserString(_moduleNum, 1, String1));
-            }
-            if (_string2Changed)
-            {
-                await _comm.RepeatAsync(() => _comm.WriteUserString(_moduleNum, 2, String2));
-            }
-            if (_string3Changed)
-            {
-                await _comm.RepeatAsync(() => _comm.WriteUserString(_moduleNum, 3, String3));
-            }
-
-            // Leaving program mode last returns the scanner to normal operation after all edits
-            // are sent.
-            await _comm.RepeatAsync(() => _comm.SetNormalMode());
         }
     }
 }

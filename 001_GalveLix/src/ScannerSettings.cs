@@ -1264,9 +1264,8 @@ namespace GalveLix
                 return false;
             }
 
-            // For IENA-8, the limit is checked against the rate index, not a rate in Hz. The
-            // message still states the limit as a rate.
-            if ((this.StreamFormat == ScannerStreamFormat.Iena8) && (this.SampleRateInd > 125))
+            // For IENA-8, the chosen rate in Hz is checked against the limit.
+            if ((this.StreamFormat == ScannerStreamFormat.Iena8) && (this.SampleRates[this.SampleRateInd] > 125))
             {
                 string message = string.Format("The maximum supported sampling rate in IENA-8 format is {0}.{1}Please lower the sampling rate or select a different packet format.", 125, Environment.NewLine);
                 WindowController.Show(new MessageViewModel(message, "Error", MessageButtons.OK, MessageIcon.Error));

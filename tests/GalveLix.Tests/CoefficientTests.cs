@@ -125,6 +125,7 @@ namespace GalveLix.Tests
                 var scaled = new ScaledPressureViewModel(comm, 2);
                 await scaled.InitializeAsync();
                 Assert.Equal("|psi|Gauge|0", string.Join("|", scaled.SerialNum, scaled.PUnit.Name, scaled.PType, scaled.Sensitivity));
+                Assert.False(scaled.OkCommand.CanExecute(null));
                 scaled.SerialNum = "AN9";
                 scaled.PUnit = PressureUnit.Bar;
                 scaled.PType = PressureType.Absolute;

@@ -56,6 +56,18 @@ namespace GalveLix.Tests
             Assert.Same(closed.Task, await Task.WhenAny(closed.Task, Task.Delay(10000)));
         }
 
+        /// <summary>
+        /// The Ethernet DAQ window; OK runs ContinueAsync.
+        /// </summary>
+        private sealed class EthernetDaqWindow : EditEthernetDaqViewModel
+        {
+            public EthernetDaqWindow(DeviceViewModel device) : base(device)
+            {
+            }
+
+            public Task OkAsync() => ContinueAsync();
+        }
+
         [Fact]
         public async Task TransducerEditorWritesOnlyTheChangedSettings()
         {
@@ -89,7 +101,7 @@ namespace GalveLix.Tests
         {
             using (var sim = Simulation.Start(Units.Text(Units.Ethernet("kdaq", 21, "KDaq 2.1.0", "70002", "MAXCH = 8\nMUSTR 1 2 = left wing\nCHSLOPE 2 = 1.25"))))
             {
-                var editor = new EditEthernetDaqViewModel(await Units.FindEthernetAsync("70002"));
+                var editor = new EthernetDaqWindow(await Units.FindEthernetAsync("70002"));
                 await editor.InitializeAsync();
 
                 var daq = editor.DaqSettings;
@@ -123,6 +135,11 @@ namespace GalveLix.Tests
                 Assert.Equal("2024-06-01|2025-06-01|1.5|-0.25|rig 3|probe|1|2|2|kept|Iena",
                              string.Join("|", new[] { "CALDATE 0", "DUEDATE 0", "CHSLOPE 0", "CHOFFSET 0", "MUSTR 0 3", "MUSTR 1 0", "CHINACTIVE 4", "DRATE",
                                                       "CHSLOPE 1", "MUSTR 0 0", "DFORMAT" }.Select(unit.GetItem)));
+
+                // A channel write the unit refuses leaves OK enabled for another try.
+                unit.SetItem("CALDATE 0", null);
+                await Assert.ThrowsAsync<DeviceResultException>(editor.OkAsync);
+                Assert.True(editor.OkCommand.CanExecute(null));
             }
         }
 

@@ -140,6 +140,27 @@ namespace GalveLix.Tests
             }
         }
 
+        [Fact]
+        public async Task StreamBroadcastOnAnOlderScannerWithoutTheStreamingMacCommandIsWrittenWithoutIt()
+        {
+            using (var sim = Simulation.Start(Units.Text(Units.Ethernet("scanner", 15, "Scanner 1.5.0", "60007"))))
+            {
+                var unit = sim.Find("60007");
+                unit.SetItem("STREAMMAC", null);
+                var editor = new EditEthernetScannerViewModel((await FindAsync("60007"))["60007"]);
+                await editor.InitializeAsync();
+                var ethernet = (EthernetSettings)editor.ScannerSettings.CommSettings;
+                var changed = new List<string>();
+                ethernet.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+
+                ethernet.StreamBroadcast = true;
+                Assert.Contains("StaticMacEnabled", changed);
+                Assert.True(await editor.ScannerSettings.SetSettings(editor.Device.Comm));
+
+                Assert.Equal("1", unit.GetItem("STREAMBC"));
+            }
+        }
+
         [Theory]
         [InlineData(false, "9600|Even|Two|57600|None|One||")]
         [InlineData(true, "19200|None|One|9600|Even|Two|38400|Two")]
@@ -203,6 +224,12 @@ namespace GalveLix.Tests
 
                 Assert.Equal("2025-03-04|2026-03-04|1|2024-07-01|planted|kiel probe|0",
                              Items(unit, "CALDATE 0", "DUEDATE 0", "RANGE 0", "CALDATE 1", "MUSTR 1 1", "MUSTR 1 2", "RANGE 1"));
+
+                // A write the unit refuses still ends program mode.
+                unit.SetItem("MUSTR 1 3", null);
+                b.String3 = "refused";
+                await Assert.ThrowsAsync<DeviceResultException>(modules.OkAsync);
+                Assert.Equal(UnitMode.Normal, unit.Mode);
             }
         }
 

@@ -52,6 +52,7 @@ namespace GalveLix.Tests
             foreach (var broadcast in loopback.Broadcasts)
             {
                 broadcastParams.Address = broadcast;
+                await finder.FindDevicesAsync();
                 foreach (var comm in finder.Devices)
                 {
                     comm.Stream.Retries = 8;

@@ -110,7 +110,13 @@ namespace GalveLix.ViewModel
             // list and the loop carries on with the next one.
             foreach (DeviceViewModel device in ChooseDevices.SelectedDevices) {
                 DeviceSettings settings = CreateSettings(device);
-                await settings.InitializeAsync(device.Comm);
+                try {
+                    await settings.InitializeAsync(device.Comm);
+                }
+                catch (Exception e) when (e is TimeoutException || e is IOException) {
+                    badDevices.Add(device);
+                    continue;
+                }
 
                 bool? result = settings.FromXml(_kfgDoc);
 

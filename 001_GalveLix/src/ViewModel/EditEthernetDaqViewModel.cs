@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Timers;
 using Ixbelio.DevicesAsync;
 using Ixbelio.Framework;
+using Ixbelio.WpfControls;
 
 namespace GalveLix.ViewModel
 {
@@ -97,13 +98,13 @@ namespace GalveLix.ViewModel
             }
 
             // Once every channel is ready the timer is released; otherwise it runs for another
-            // second.
+            // second, unless the view was disposed meanwhile.
             if (this._pendingChannels.Count == 0)
             {                
                 this._pendingTimer.Dispose();
                 this._pendingTimer = null;
             }
-            else
+            else if (!this.disposedValue)
             {
                 this._pendingTimer.Start();
             }
@@ -184,17 +185,37 @@ namespace GalveLix.ViewModel
             {
                 return;
             }
+            // Nothing is written while the device settings fail verification, which tells why.
+            if (!this.Settings.VerifySettings())
+            {
+                return;
+            }
             this._saving = true;
             this._canContinue = false;
 
-            // Channels are written in order; a failing channel stops the rest and leaves _saving
-            // set.
-            foreach (var sensor in this.Sensors)
+            // Channels are written in order; a failing channel stops the rest, and the dialog can
+            // save again.
+            try
             {
-                await sensor.SetSettings();
+                foreach (var sensor in this.Sensors)
+                {
+                    await sensor.SetSettings();
+                }
+            }
+            catch (TimeoutException)
+            {
+                // Lost contact is handled as the base handles it for the device settings.
+                this.SaveTimeout = true;
+                WindowController.Show(new MessageViewModel("Lost contact with the device.", "Communication Error", MessageButtons.OK, MessageIcon.Error));
+                this.CloseViewCommand.Execute(null);
+                return;
+            }
+            finally
+            {
+                this._saving = false;
+                this._canContinue = true;
             }
 
-            this._saving = false;
             await base.ContinueAsync();
         }
 

@@ -1,5 +1,6 @@
 using Ixbelio.DevicesAsync;
 using Ixbelio.Framework;
+using Ixbelio.WpfControls;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -142,7 +143,8 @@ namespace GalveLix.ViewModel
                 _pendingTimer.Dispose();
                 _pendingTimer = null;
             }
-            else {
+            // A view disposed meanwhile is not polled again.
+            else if (!disposedValue) {
                 _pendingTimer.Start();
             }
         }
@@ -170,22 +172,37 @@ namespace GalveLix.ViewModel
         }
 
         /// <summary>
-        /// Writes each sensor's settings, then lets the base class write the device settings and
-        /// close. The base class resets _saving and _canContinue.
+        /// Writes each sensor's settings once the device settings verify, then lets the base class
+        /// write the device settings and close. A failing sensor write leaves the dialog able to
+        /// save again.
         /// </summary>
         protected override async Task ContinueAsync() {
             if (_saving) {
                 return;
             }
+            if (!Settings.VerifySettings()) {
+                return;
+            }
             _saving = true;
             _canContinue = false;
 
-            foreach (DaqSensorSettings sensor in Sensors) {
-                await sensor.SetSettings();
+            try {
+                foreach (DaqSensorSettings sensor in Sensors) {
+                    await sensor.SetSettings();
+                }
+            }
+            catch (TimeoutException) {
+                // Lost contact is handled as the base handles it for the device settings.
+                SaveTimeout = true;
+                WindowController.Show(new MessageViewModel("Lost contact with the device.", "Communication Error", MessageButtons.OK, MessageIcon.Error));
+                CloseViewCommand.Execute(null);
+                return;
+            }
+            finally {
+                _saving = false;
+                _canContinue = true;
             }
 
-
-            _saving = false;
             await base.ContinueAsync();
         }
         #endregion

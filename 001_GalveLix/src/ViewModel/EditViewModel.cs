@@ -222,7 +222,7 @@ namespace GalveLix.ViewModel
         public bool SaveTimeout
         {
             get;
-            private set;
+            protected set;
         }
 
         protected override bool CanContinue {

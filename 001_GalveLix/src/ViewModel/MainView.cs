@@ -408,14 +408,15 @@ namespace GalveLix.ViewModel {
                     var ethernetInterface = HostInterface as EthernetNetworkInfo;
                     var finder = new EthernetDeviceFinder(ethernetInterface);
                     var broadcastParams = await finder.FindDevicesAsync();
-                    // These parameters are set only after the finder's own search has returned.
+                    // The finder's parameters are set after its own search has returned; each
+                    // broadcast address is then searched with them, and the units that answered
+                    // there are walked.
                     broadcastParams.Retries = 3;
                     broadcastParams.PortNumber = (int)Properties.Settings.Default.BroadcastPort;
                     foreach (var broadcast in ethernetInterface.Broadcasts) {
                         broadcastParams.Address = broadcast;
+                        await finder.FindDevicesAsync();
 
-                        // The same finder.Devices set is walked once for each broadcast address,
-                        // so with two broadcasts each device is queried twice.
                         foreach (var comm in finder.Devices) {
                             try {
                                 // Per-device stream retries are raised to 8, above the 3 used for
@@ -807,6 +808,7 @@ namespace GalveLix.ViewModel {
                 else if (device.DeviceType == ConfigDeviceType.Kips) {
                     FoundKips.Remove(device);
                 }
+                FoundAll.Remove(device);
 
                 device.EndEdit();
                 if (vm != null) {

@@ -60,8 +60,8 @@ namespace GalveLix.ViewModel
 				this.PUnit = PressureUnit.Psi;
 				this.PType = PressureType.Gauge;
 				Offset = 0;
-				// A zero sensitivity makes SetValues divide by zero unless the user enters a value
-				// first.
+				// A zero sensitivity would make SetValues divide by zero, so OK waits until the
+				// user enters a value.
 				Sensitivity = 0;
 				FullScale = 0;
 			}
@@ -138,6 +138,11 @@ namespace GalveLix.ViewModel
 		}
 
 		public bool OK { get; private set; }
+
+		protected override bool CanContinue
+		{
+			get { return Sensitivity != 0; }
+		}
 
 		protected override void Continue()
 		{
