@@ -39,7 +39,7 @@ namespace GalveLix.Tests
         /// <summary>
         /// The modules window; OK runs ContinueAsync, which opens no window.
         /// </summary>
-        private sealed class ModulesWindow : EditScannerModulesViewModule
+        private sealed class ModulesWindow : EditScannerModulesViewModel
         {
             public ModulesWindow(ScannerComm comm) : base(comm)
             {

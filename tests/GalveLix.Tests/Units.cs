@@ -39,7 +39,7 @@ namespace GalveLix.Tests
 
         /// <summary>
         /// The search as MainViewModel runs it on the loopback interface, each answering unit made
-        /// into a DeviceViewModel as MainView.cs does.
+        /// into a DeviceViewModel as MainViewModel.cs does.
         /// </summary>
         public static async Task<List<DeviceViewModel>> FindEthernetAsync()
         {

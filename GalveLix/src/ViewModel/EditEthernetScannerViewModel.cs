@@ -61,7 +61,7 @@ namespace GalveLix.ViewModel
         /// </summary>
         protected virtual async Task OpenModules()
         {
-            EditScannerModulesViewModule modules = new EditScannerModulesViewModule(EthernetScannerComm);
+            EditScannerModulesViewModel modules = new EditScannerModulesViewModel(EthernetScannerComm);
             await modules.InitializeAsync();
             WindowController.Show(modules, true);
         }

@@ -55,7 +55,7 @@ namespace GalveLix.ViewModel
         #endregion
 
         protected virtual async Task OpenModules() {
-            EditScannerModulesViewModule modules = new EditScannerModulesViewModule(SerialScannerComm);
+            EditScannerModulesViewModel modules = new EditScannerModulesViewModel(SerialScannerComm);
             await modules.InitializeAsync();
             WindowController.Show(modules, true);
         }

@@ -61,7 +61,7 @@ namespace Ixbelio.FactoryConfig
 			WindowController.AddView(typeof (EditSerialDaqViewModel), typeof (EditSerialDaqWindow));
 			WindowController.AddView(typeof(EditEthernetBootViewModel), typeof(EditEthernetBootWindow));
 			WindowController.AddView(typeof(EditSerialBootViewModel), typeof(EditSerialBootWindow));
-			WindowController.AddView(typeof (EditScannerModulesViewModule), typeof (EditScannerModulesWindow));
+			WindowController.AddView(typeof (EditScannerModulesViewModel), typeof (EditScannerModulesWindow));
 			WindowController.AddView(typeof (MultiUpdaterViewModel), typeof (MultiUpdaterWindow));
 			WindowController.AddView(typeof (ChooseUpdateViewModel), typeof (ChooseUpdateWindow));
 			WindowController.AddView(typeof (ChooseSettingsViewModel), typeof (ChooseSettingsWindow));

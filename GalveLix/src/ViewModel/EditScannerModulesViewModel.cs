@@ -9,12 +9,12 @@ namespace GalveLix.ViewModel
     /// Dialog for editing the per-module settings of a scanner. It supports up to four modules, A
     /// to D, and the module count is read from the device.
     /// </summary>
-    public class EditScannerModulesViewModule : OkCancelAsyncViewModel
+    public class EditScannerModulesViewModel : OkCancelAsyncViewModel
     {
         private ScannerComm _comm;
         private int _maxModules;
 
-        public EditScannerModulesViewModule(ScannerComm comm) {
+        public EditScannerModulesViewModel(ScannerComm comm) {
             _comm = comm;
         }
 
