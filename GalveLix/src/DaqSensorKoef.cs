@@ -118,8 +118,8 @@ namespace GalveLix
 
             _pUnit = await comm.RepeatAsync(() => { return comm.ReadSensorInternalPressureUnit(chan); });
             _compOrder = await comm.RepeatAsync(() => { return comm.ReadSensorOrder(chan); });
-            _highTemp = await comm.RepeatAsync(() => { return comm.ReadHighCompensationTemprature(chan); });
-            _lowTemp = await comm.RepeatAsync(() => { return comm.ReadLowCompensationTemprature(chan); });
+            _highTemp = await comm.RepeatAsync(() => { return comm.ReadHighCompensationTemperature(chan); });
+            _lowTemp = await comm.RepeatAsync(() => { return comm.ReadLowCompensationTemperature(chan); });
             _pRanges = await comm.RepeatAsync(() => { return comm.ReadSensorPRanges(chan); });
             _vRanges = await comm.RepeatAsync(() => { return comm.ReadSensorVRanges(chan); });
         }

@@ -31,7 +31,7 @@ namespace GalveLix {
         private static readonly XName ResponseIPXName = "ResponseIP";
         private static readonly XName ResponsePortXName = "ResponsePort";
         private static readonly XName StreamToSenderXName = "StreamToSender";
-        private static readonly XName StreamBrocastXName = "StreamBroadcast";
+        private static readonly XName StreamBroadcastXName = "StreamBroadcast";
         private static readonly XName StreamIPXName = "StreamIP";
         private static readonly XName StreamPortXName = "StreamPort";
         private static readonly XName StreamToMacXName = "StreamToMAC";
@@ -468,7 +468,7 @@ namespace GalveLix {
             new XElement(ResponseIPXName, ResponseIP),
             new XElement(ResponsePortXName, ResponsePort),
             new XElement(StreamToSenderXName, StreamToSender),
-            new XElement(StreamBrocastXName, StreamBroadcast),
+            new XElement(StreamBroadcastXName, StreamBroadcast),
             new XElement(StreamIPXName, StreamIP),
             new XElement(StreamPortXName, StreamPort),
             new XElement(StreamToMacXName, StreamToMac),
@@ -508,7 +508,7 @@ namespace GalveLix {
                 // becomes 0.
                 ResponsePort = (ushort)(uint)optionsNode.Element(ResponsePortXName);
                 StreamToSender = (bool)optionsNode.Element(StreamToSenderXName);
-                StreamBroadcast = (bool)optionsNode.Element(StreamBrocastXName);
+                StreamBroadcast = (bool)optionsNode.Element(StreamBroadcastXName);
                 StreamIP = IPAddress.Parse((string)optionsNode.Element(StreamIPXName));
                 StreamPort = (ushort)(uint)optionsNode.Element(StreamPortXName);
                 // This must come after StreamBroadcast. Setting broadcast clears StreamToMac, and

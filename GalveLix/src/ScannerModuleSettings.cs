@@ -120,7 +120,7 @@ namespace GalveLix
                 if (pressures.Count > 1 && pressures[0].Equals(pressures[1]))
                 {
                     // if same pressure, then temp compensation applies
-                    List<Tuple<double, double>> compRanges = await _comm.RepeatAsync(() => _comm.ReadAllCompenstationTemperatures(_moduleNum));
+                    List<Tuple<double, double>> compRanges = await _comm.RepeatAsync(() => _comm.ReadAllCompensationTemperatures(_moduleNum));
                     TemperatureUnit tempUnit = await _comm.RepeatAsync(() => _comm.ReadTemperatureUnit());
                     Ranges.Add($"{pressures[0]}: {compRanges[0].Item1}→{compRanges[0].Item2} °{tempUnit}");
                     Ranges.Add($"{pressures[1]}: {compRanges[1].Item1}→{compRanges[1].Item2} °{tempUnit}");

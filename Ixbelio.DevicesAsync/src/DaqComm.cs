@@ -363,7 +363,7 @@ namespace Ixbelio.DevicesAsync
         /// <summary>
         /// The top of the sensor's compensated temperature span, in its internal temperature unit.
         /// </summary>
-        public async Task<int> ReadHighCompensationTemprature(int channel)
+        public async Task<int> ReadHighCompensationTemperature(int channel)
         {
             return Protocol.ParseInt(await this.GetAsync("CHHITEMP", channel));
         }
@@ -377,7 +377,7 @@ namespace Ixbelio.DevicesAsync
         /// The bottom of the sensor's compensated temperature span, in its internal temperature
         /// unit.
         /// </summary>
-        public async Task<int> ReadLowCompensationTemprature(int channel)
+        public async Task<int> ReadLowCompensationTemperature(int channel)
         {
             return Protocol.ParseInt(await this.GetAsync("CHLOTEMP", channel));
         }

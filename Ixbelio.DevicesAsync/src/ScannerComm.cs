@@ -462,7 +462,7 @@ namespace Ixbelio.DevicesAsync
 
         /// <summary>
         /// The module's pressure ranges, answered as "15 psi,30 psi". Two equal pressures mean
-        /// ranges that differ by compensation temperature (ReadAllCompenstationTemperatures).
+        /// ranges that differ by compensation temperature (ReadAllCompensationTemperatures).
         /// Needs MinDualRangeVersion, like the rest of this region but ReadFS.
         /// </summary>
         public async Task<List<Pressure>> ReadAllRanges(int module)
@@ -496,7 +496,7 @@ namespace Ixbelio.DevicesAsync
         /// The compensated temperature span (low, high) of each of the module's ranges, in the
         /// unit's temperature unit, answered as "low,high,low,high,...".
         /// </summary>
-        public async Task<List<Tuple<double, double>>> ReadAllCompenstationTemperatures(int module)
+        public async Task<List<Tuple<double, double>>> ReadAllCompensationTemperatures(int module)
         {
             var text = await this.GetAsync("COMPTEMPS", module);
             var values = Protocol.ParseDoubles(text);
