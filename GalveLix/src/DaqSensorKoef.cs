@@ -249,8 +249,8 @@ namespace GalveLix
                 // A missing Map element makes this explicit cast throw ArgumentNullException,
                 // which is caught as ArgumentException and gives false.
                 int map = (int)doc.Root.Element(_mapXName);
-                SensorClass class0 = (SensorClass)System.Enum.Parse(typeof(SensorClass), (string)doc.Root.Element(_sensorTypeXName));
-                if (class0 == SensorClass.Pressure)
+                SensorClass sensorClass = (SensorClass)System.Enum.Parse(typeof(SensorClass), (string)doc.Root.Element(_sensorTypeXName));
+                if (sensorClass == SensorClass.Pressure)
                 {
                     PressureType pType = (PressureType)System.Enum.Parse(typeof(PressureType), (string)doc.Root.Element(_pressureTypeXName));
                     // Humidity is refused for pressure sensors, because thermometers use it as
@@ -259,7 +259,7 @@ namespace GalveLix
                         return false;
                     Type = new SensorType(SensorClass.Pressure, pType, SensorIntelligence.PC, map);
                 }
-                else if (class0 == SensorClass.Rtd)
+                else if (sensorClass == SensorClass.Rtd)
                     Type = new SensorType(SensorClass.Rtd, PressureType.Humidity, SensorIntelligence.PC, map);
                 else
                     return null;

@@ -182,18 +182,18 @@ namespace GalveLix
                 // NullReferenceException and a missing PressureRate element throws from the int
                 // cast.
                 XElement options = doc.Root.Element(OptionsXName);
-                int ind = Array.IndexOf(TransducerComm.Modes, (string) options.Element(ModeXName));
-                if (ind < 0)
+                int modeInd = Array.IndexOf(TransducerComm.Modes, (string) options.Element(ModeXName));
+                if (modeInd < 0)
                     return false;
-                Mode = (DaqMode) ind;
+                Mode = (DaqMode) modeInd;
                 // Once the unit's rates are read, an index beyond its list gives false.
                 SampleRateInd = (int) options.Element(PressureSamplingXName);
                 if (SampleRates_kHz != null && (SampleRateInd < 0 || SampleRateInd >= SampleRates_kHz.Count))
                     return false;
-                int ind2 = Array.IndexOf(DaqComm.StreamFormats, (string) options.Element(FormatXName));
-                if (ind2 < 0)
+                int formatInd = Array.IndexOf(DaqComm.StreamFormats, (string) options.Element(FormatXName));
+                if (formatInd < 0)
                     return false;
-                StreamFormat = (DaqStreamFormat) ind2;
+                StreamFormat = (DaqStreamFormat) formatInd;
             }
             catch (FormatException)
             {

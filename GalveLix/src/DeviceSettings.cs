@@ -329,14 +329,14 @@ namespace GalveLix
                 // NullReferenceException; both give false. The narrowing cast is unchecked by
                 // default, so 300 becomes 44.
                 Address = (byte)(uint)options.Element(AddressXName);
-                string s1 = (string)options.Element(PressureUnitXName);
-                string s2 = (string)options.Element(TemperatureUnitXName);
+                string pressureUnitText = (string)options.Element(PressureUnitXName);
+                string temperatureUnitText = (string)options.Element(TemperatureUnitXName);
                 // The comparison ignores case, so "PSI" and "Psi" both give Psi. Any other text
                 // gives Bar.
-                IsPsi = s1.ToLowerInvariant().StartsWith("psi");
+                IsPsi = pressureUnitText.ToLowerInvariant().StartsWith("psi");
                 // Any text starting with "f" or "F" gives Fahrenheit. Anything else gives
                 // Centigrade.
-                IsFarenheit = s2.ToLowerInvariant().StartsWith("f");
+                IsFarenheit = temperatureUnitText.ToLowerInvariant().StartsWith("f");
                 // The same unchecked narrowing applies here: 70000 becomes 4464.
                 IenaKey = (ushort)(uint)options.Element(IenaKeyXName);
                 IenaEnd = (ushort)(uint)options.Element(IenaEndXName);

@@ -158,9 +158,9 @@ namespace GalveLix.ViewModel
 		{
 			double sensToWrite = 1000/Sensitivity;
 			double offsetToWrite = Offset/Sensitivity;
-			double fsValue = MinP*Sensitivity/1000;
+			double vMin = MinP*Sensitivity/1000;
 			double vMax = FullScale*Sensitivity/1000;
-			FSRange vRange = new FSRange(fsValue, vMax, 0);
+			FSRange vRange = new FSRange(vMin, vMax, 0);
 			FSRange pRange = new FSRange(MinP, FullScale, null);
 			await _comm.RepeatAsync(() => { return _comm.SetProgramMode(); });
 			SensorType type = await _comm.RepeatAsync<SensorType>(() => { return _comm.ReadSensorType(_chan); });
