@@ -18,7 +18,7 @@ namespace GalveLix
         {
             // For an Ethernet connection, the network address is recorded before the base identity
             // reads.
-            if ((DaqComm)comm is IEthernetDeviceComm)
+            if (comm is IEthernetDeviceComm)
             {
                 CommInfo = new EthernetInfo();
                 await CommInfo.InitializeAsync(comm);

@@ -22,8 +22,7 @@ namespace GalveLix
         public const int NumUserStrings = 4;
 
         /// <summary>
-        /// Element names used in the XML template. _pressureTypeXName and _pTypeXName name the same
-        /// element.
+        /// Element names used in the XML template.
         /// </summary>
         static readonly XName _sensorTypeXName = "SensorType";
         static readonly XName _pressureTypeXName = "PressureType";
@@ -31,7 +30,6 @@ namespace GalveLix
         static readonly XName _pUnitXName = "PressureUnit";
         static readonly XName _tUnitXName = "TemperatureUnit";
         static readonly XName _orderXName = "Order";
-        static readonly XName _pTypeXName = "PressureType";
         static readonly XName _highTempXName = "HighCompTemp";
         static readonly XName _lowTempXName = "LowCompTemp";
 
@@ -101,8 +99,7 @@ namespace GalveLix
             {
                 // The lambda captures the loop variable, but it runs within the awaited call, so
                 // each read uses the current i.
-                var cl = await comm.RepeatAsync(() => { return daq.ReadUserString(chan, i); });
-                _user[i] = cl;
+                _user[i] = await comm.RepeatAsync(() => { return daq.ReadUserString(chan, i); });
             }
 
             // Units, compensation temperatures and ranges are only read for pressure sensors; for
@@ -281,10 +278,9 @@ namespace GalveLix
                 _coefs = new double[NumCoefs];
                 for (int i = 0; i < NumCoefs; i++)
                 {
-                    var ns = GetIndexXName(_coefPrefix, i);
                     // Each value goes through float, so precision beyond single precision is
                     // dropped; a missing element throws and gives false.
-                    _coefs[i] = (float)doc.Root.Element(ns);
+                    _coefs[i] = (float)doc.Root.Element(GetIndexXName(_coefPrefix, i));
                 }
                 _user = new string[NumUserStrings];
                 for (int i = 0; i < NumUserStrings; i++)
@@ -323,10 +319,7 @@ namespace GalveLix
             _compOrder = (ushort)(int)doc.Root.Element(_orderXName);
 
             var pSpans = new System.Collections.Generic.List<FSRange>();
-            var Min = (double)doc.Root.Element(GetIndexXName(_pMinPrefix, 0));
-            var Max = (double)doc.Root.Element(GetIndexXName(_pMaxPrefix, 0));
-            var pFSR = new FSRange(Min, Max, 0);
-            pSpans.Add(pFSR);
+            pSpans.Add(new FSRange((double)doc.Root.Element(GetIndexXName(_pMinPrefix, 0)), (double)doc.Root.Element(GetIndexXName(_pMaxPrefix, 0)), 0));
             for (int i = 1; i < 4; i++)
             {
                 if (doc.Root.Element(GetIndexXName(_pMinPrefix, i)) == null)

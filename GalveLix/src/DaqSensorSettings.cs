@@ -668,7 +668,7 @@ namespace GalveLix
 
 			// ShowFileDialog returns a nullable bool, so only an explicit true proceeds.
 			var result = WindowController.ShowFileDialog(diag);
-			if ((result == true))
+			if (result == true)
 			{
 				Properties.Settings.Default.KoefPath = Path.GetDirectoryName(diag.FileName);
 				Properties.Settings.Default.Save();
@@ -695,7 +695,7 @@ namespace GalveLix
 			}
 
 			var result = WindowController.ShowFileDialog(diag);
-			if ((result == true))
+			if (result == true)
 			{
 				Properties.Settings.Default.KoefPath = Path.GetDirectoryName(diag.FileName);
 				Properties.Settings.Default.Save();

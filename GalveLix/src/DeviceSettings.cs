@@ -80,8 +80,7 @@ namespace GalveLix
 
             // Read general settings.
             _address = await comm.RepeatAsync(() => comm.ReadAddress());
-            PressureUnit pu = await comm.RepeatAsync(() => comm.ReadPressureUnit());
-            _pressureUnit = pu;
+            _pressureUnit = await comm.RepeatAsync(() => comm.ReadPressureUnit());
             _temperatureUnit = await comm.RepeatAsync(() => comm.ReadTemperatureUnit());
             _ienaKey = await comm.RepeatAsync(() => comm.ReadIenaKey());
             _ienaEnd = await comm.RepeatAsync(() => comm.ReadIenaEnd());

@@ -34,8 +34,8 @@ namespace GalveLix
             ScannerComm iaComm = this.scannerComm;
             await base.InitializeAsync(iaComm);
 
-            int maxModules = ((int)await iaComm.RepeatAsync(() => iaComm.ReadMaxModules()));
-            int numSensorsPerModule = ((int)await iaComm.RepeatAsync(() => iaComm.ReadNumSensorsPerModule()));
+            int maxModules = await iaComm.RepeatAsync(() => iaComm.ReadMaxModules());
+            int numSensorsPerModule = await iaComm.RepeatAsync(() => iaComm.ReadNumSensorsPerModule());
 
             // Read default mode.
             this.mode = await iaComm.RepeatAsync(() => iaComm.ReadDefaultMode());
@@ -103,7 +103,7 @@ namespace GalveLix
             {
                 this.string0 = "";
             }
-            else if (this.string0.Length > 0 && ((int)this.string0[0]) == 0xff)
+            else if (this.string0.Length > 0 && this.string0[0] == 0xff)
             {
                 this.string0 = "";
             }
@@ -111,7 +111,7 @@ namespace GalveLix
             {
                 this.string1 = "";
             }
-            else if (this.string1.Length > 0 && ((int)this.string1[0]) == 0xff)
+            else if (this.string1.Length > 0 && this.string1[0] == 0xff)
             {
                 this.string1 = "";
             }
@@ -119,7 +119,7 @@ namespace GalveLix
             {
                 this.string2 = "";
             }
-            else if (this.string2.Length > 0 && ((int)this.string2[0]) == 0xff)
+            else if (this.string2.Length > 0 && this.string2[0] == 0xff)
             {
                 this.string2 = "";
             }
@@ -127,7 +127,7 @@ namespace GalveLix
             {
                 this.string3 = "";
             }
-            else if (this.string3.Length > 0 && ((int)this.string3[0]) == 0xff)
+            else if (this.string3.Length > 0 && this.string3[0] == 0xff)
             {
                 this.string3 = "";
             }
@@ -162,22 +162,18 @@ namespace GalveLix
             if (this.Firmware.HasHeater)
             {
                 // Read heater channel.
-                var thermostatChannel = await iaComm.RepeatAsync(() => iaComm.ReadThermostatRefChannel());
-                this.thermostatChannel = thermostatChannel;
+                this.thermostatChannel = await iaComm.RepeatAsync(() => iaComm.ReadThermostatRefChannel());
 
                 // Read heater temperature.
-                var thermostatTemp = await iaComm.RepeatAsync(() => iaComm.ReadThermostatTemperature());
-                this.thermostatTemperature = thermostatTemp;
+                this.thermostatTemperature = await iaComm.RepeatAsync(() => iaComm.ReadThermostatTemperature());
 
                 if (this.Firmware.HasBake)
                 {
                     // Read bake temperature, if applicable.
-                    var tempBake = await iaComm.RepeatAsync(() => iaComm.ReadBakeTemperature());
-                    this.bakeTemperature = tempBake;
+                    this.bakeTemperature = await iaComm.RepeatAsync(() => iaComm.ReadBakeTemperature());
 
                     // Read bake time, if applicable.
-                    var tempBakeTime = await iaComm.RepeatAsync(() => iaComm.ReadBakeTime());
-                    this.bakeTime = tempBakeTime;
+                    this.bakeTime = await iaComm.RepeatAsync(() => iaComm.ReadBakeTime());
                 }
             }
 
@@ -189,14 +185,11 @@ namespace GalveLix
 
             if (this.Firmware.HasLinePressure)
             {
-                var maxPressure = await iaComm.RepeatAsync(() => iaComm.ReadMaxLinePressure());
-                this.maxLinePressure = (double)maxPressure;
+                this.maxLinePressure = await iaComm.RepeatAsync(() => iaComm.ReadMaxLinePressure());
 
-                maxPressure = await iaComm.RepeatAsync(() => iaComm.ReadMaxLinePressureEnclosure());
-                this.maxEncLinePressure = (double)maxPressure;
+                this.maxEncLinePressure = await iaComm.RepeatAsync(() => iaComm.ReadMaxLinePressureEnclosure());
 
-                var pressure = await iaComm.RepeatAsync(() => iaComm.ReadSolenoidSlidePressure());
-                this.purgeSlidePressure = (double)pressure;
+                this.purgeSlidePressure = await iaComm.RepeatAsync(() => iaComm.ReadSolenoidSlidePressure());
 
                 // Read enclosure vent
                 this.enclosureVent = await iaComm.RepeatAsync(() => iaComm.ReadEnclosureVent());
@@ -1278,7 +1271,7 @@ namespace GalveLix
             {
                 if ((this.TemperatureSamplingTime == ScannerTemperatureSamplingTime.EverySampleTime) || (this.TemperatureSamplingTime == ScannerTemperatureSamplingTime.PerSecond))
                 {
-                    string message = string.Format("The temperature sampling time of {0} is not supported on this version of the scanner firmware.{1} To access this feature, please upgrade your firmware to the latest version", ScannerComm.TemperatureSamplingTimes[((int)this.TemperatureSamplingTime)], Environment.NewLine);
+                    string message = string.Format("The temperature sampling time of {0} is not supported on this version of the scanner firmware.{1} To access this feature, please upgrade your firmware to the latest version", ScannerComm.TemperatureSamplingTimes[(int)this.TemperatureSamplingTime], Environment.NewLine);
                     WindowController.Show(new MessageViewModel(message, "Error", MessageButtons.OK, MessageIcon.Error));
                     return false;
                 }

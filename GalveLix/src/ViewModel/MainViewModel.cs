@@ -412,7 +412,7 @@ namespace GalveLix.ViewModel {
                     // broadcast address is then searched with them, and the units that answered
                     // there are walked.
                     broadcastParams.Retries = 3;
-                    broadcastParams.PortNumber = (int)Properties.Settings.Default.BroadcastPort;
+                    broadcastParams.PortNumber = Properties.Settings.Default.BroadcastPort;
                     foreach (var broadcast in ethernetInterface.Broadcasts) {
                         broadcastParams.Address = broadcast;
                         await finder.FindDevicesAsync();

@@ -38,18 +38,16 @@ namespace GalveLix.ViewModel
 
 				this.PUnit = await _comm.RepeatAsync<PressureUnit>(() => { return _comm.ReadSensorInternalPressureUnit(_chan); });
 				this.PType = type.PressureType;
-				float sens = (float)await _comm.RepeatAsync<float>(() => { return _comm.ReadScaledSensitivity(_chan); });
+				float sens = await _comm.RepeatAsync<float>(() => { return _comm.ReadScaledSensitivity(_chan); });
 				// The device holds the inverse of the shown sensitivity, scaled by 1000: a stored
 				// 0.5 is shown as 2000. A stored 0 gives infinity.
 				Sensitivity = 1000 / sens;
-				float offset = (float)await _comm.RepeatAsync<float>(() => { return _comm.ReadScaledOffset(_chan); });
+				float offset = await _comm.RepeatAsync<float>(() => { return _comm.ReadScaledOffset(_chan); });
 				// The offset is stored divided by sensitivity; for example, a stored 0.01 with
 				// sensitivity 2000 is shown as 20.
 				Offset = offset * Sensitivity;
-				float fs = (float)await _comm.RepeatAsync<float>(() => { return _comm.ReadScaledFullScale(_chan); });
-				FullScale = (float)fs;
-				fs = (float)await _comm.RepeatAsync<float>(() => { return _comm.ReadScaledMinPressure(_chan, false); });
-				MinP = (float)fs;
+				FullScale = await _comm.RepeatAsync<float>(() => { return _comm.ReadScaledFullScale(_chan); });
+				MinP = await _comm.RepeatAsync<float>(() => { return _comm.ReadScaledMinPressure(_chan, false); });
 				SerialNum = await _comm.RepeatAsync<string>(() => { return _comm.ReadChannelSerialNum(_chan); });
 
 				await _comm.RepeatAsync(() => { return _comm.SetNormalMode(); });
