@@ -52,13 +52,13 @@ namespace Ixbelio.DevicesAsync
             GetData(fileName);
 
             // If GetData stopped early, the sector lists are null and these lookups throw.
-            var appTypeSection = M3AppSectors[M3FlashSector.GetSectorNum('A')];
+            var appTypeSection = M3AppSectors[M3FlashSector.GetSectorNum(M3FlashSector.AppCheckSector)];
 
-            var versionSection = appTypeSection.Sections[2];
-            var subversionSection = appTypeSection.Sections[3];
+            var versionSection = appTypeSection.Sections[M3FlashSector.AppVersionSection];
+            var subversionSection = appTypeSection.Sections[M3FlashSector.AppVersionTypeSection];
 
-            var typeSection1 = appTypeSection.Sections[0];
-            var typeSection2 = appTypeSection.Sections[1];
+            var typeSection1 = appTypeSection.Sections[M3FlashSector.AppTypeSection1];
+            var typeSection2 = appTypeSection.Sections[M3FlashSector.AppTypeSection2];
             // The type name may span two 16-byte sections, and the text after the first NUL is
             // dropped.
             var typeString = Encoding.ASCII.GetString(typeSection1.Data) + Encoding.ASCII.GetString(typeSection2.Data);
@@ -74,10 +74,10 @@ namespace Ixbelio.DevicesAsync
             );
 
             // now get the boot versions
-            var bootASector = BootASectors[M3FlashSector.GetSectorNum('F')];
+            var bootASector = BootASectors[M3FlashSector.GetSectorNum(M3FlashSector.BootASector)];
             // BootB lives in sector E while BootA lives in sector F, so each copy's version is
             // read from its own sector.
-            var bootBSector = BootBSectors[M3FlashSector.GetSectorNum('E')];
+            var bootBSector = BootBSectors[M3FlashSector.GetSectorNum(M3FlashSector.BootBSector)];
 
             var bootAVersion = bootASector.Sections[M3FlashSector.BootVersionSection];
             var bootBVersion = bootBSector.Sections[M3FlashSector.BootVersionSection];

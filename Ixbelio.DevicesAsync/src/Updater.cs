@@ -603,7 +603,7 @@ namespace Ixbelio.DevicesAsync
 			{
 				this.Total += _hexFile.NumFullBootBSections + 2;
 
-				char sectorName = 'E';
+				char sectorName = M3FlashSector.BootBSector;
 				int sectorNum = M3FlashSector.GetSectorNum(sectorName);
 
 				bool stat1 = await this.EraseSectors(new char[] { sectorName }, Core.M3);
@@ -633,7 +633,7 @@ namespace Ixbelio.DevicesAsync
 			{
 				this.Total += _hexFile.NumFullBootASections + 2;
 
-				char sectorName = 'F';
+				char sectorName = M3FlashSector.BootASector;
 				int sectorNum = M3FlashSector.GetSectorNum(sectorName);
 
 				bool stat1 = await this.EraseSectors(new char[] { sectorName }, Core.M3);
@@ -755,7 +755,7 @@ namespace Ixbelio.DevicesAsync
 			}
 
 			// erase the a and c sectors (except the config and settings) of Core 3
-			char sectorName = 'A';
+			char sectorName = M3FlashSector.AppCheckSector;
 			int sectorNum = M3FlashSector.GetSectorNum(sectorName);
 
 			bool stat = await this.EraseSectors(new char[] { sectorName }, Core.M3);
@@ -768,19 +768,19 @@ namespace Ixbelio.DevicesAsync
 			// Sections 0 to 3 of sector A are written straight after its erase, and section 4 only
 			// at the very end after the C28 is done, so the application entry stays incomplete
 			// until everything else is in flash.
-			SectionData section = _hexFile.M3AppSectors[sectorNum].Sections[0];
+			SectionData section = _hexFile.M3AppSectors[sectorNum].Sections[M3FlashSector.AppTypeSection1];
 			await this.WriteFlash(section.Address, section.Data, Core.M3);
 			++this.Progress;
 
-			section = _hexFile.M3AppSectors[sectorNum].Sections[1];
+			section = _hexFile.M3AppSectors[sectorNum].Sections[M3FlashSector.AppTypeSection2];
 			await this.WriteFlash(section.Address, section.Data, Core.M3);
 			++this.Progress;
 
-			section = _hexFile.M3AppSectors[sectorNum].Sections[2];
+			section = _hexFile.M3AppSectors[sectorNum].Sections[M3FlashSector.AppVersionSection];
 			await this.WriteFlash(section.Address, section.Data, Core.M3);
 			++this.Progress;
 
-			section = _hexFile.M3AppSectors[sectorNum].Sections[3];
+			section = _hexFile.M3AppSectors[sectorNum].Sections[M3FlashSector.AppVersionTypeSection];
 			await this.WriteFlash(section.Address, section.Data, Core.M3);
 			++this.Progress;
 
@@ -853,7 +853,7 @@ namespace Ixbelio.DevicesAsync
 				return false;
 			}
 
-			section = _hexFile.M3AppSectors[sectorNum].Sections[4];
+			section = _hexFile.M3AppSectors[sectorNum].Sections[M3FlashSector.AppCheckSection];
 			if (await this.WriteFlash(section.Address, section.Data, Core.M3) != Updater.ErrorOK)
 			{
 				this.OnUpdateEnded(false, "Error encountered while finishing writing Flash memory.  You're device may have been left in a non-operational state..", this.Progress, this.Total);

@@ -11,7 +11,7 @@ namespace Ixbelio.DevicesAsync
             else
                 Command = CodeC28Write;
 
-            GeneratePayload(5);
+            GeneratePayload(PayloadSize);
             // first put the address into the payload
             Payload[0] = address;
             // The values are placed after the address word, at byte offset 4; there is room for

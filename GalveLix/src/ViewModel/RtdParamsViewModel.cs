@@ -41,7 +41,7 @@ namespace GalveLix.ViewModel
 				// after the read.
 				await _comm.RepeatAsync(() => { return _comm.SetProgramMode(); });
 
-				double[] coefs = await _comm.RepeatAsync<double[]>(() => { return _comm.ReadSensorCoeffs(_chan, 7); });
+				double[] coefs = await _comm.RepeatAsync<double[]>(() => { return _comm.ReadSensorCoeffs(_chan, DaqSensorKoef.NumCoefsRtd0); });
 
 				await _comm.RepeatAsync(() => { return _comm.SetNormalMode(); });
 				R0 = (float)coefs[0];
@@ -168,7 +168,7 @@ namespace GalveLix.ViewModel
 			Koef = new DaqSensorKoef();
 
 			// In 4-wire mode both lead resistances are forced to 0, whatever was typed in.
-			double[] coefs = new double[7];
+			double[] coefs = new double[DaqSensorKoef.NumCoefsRtd0];
 			coefs[0] = this.R0;
 			coefs[1] = this.A;
 			coefs[2] = this.B;
