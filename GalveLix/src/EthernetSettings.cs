@@ -94,7 +94,7 @@ namespace GalveLix {
                 // We want to avoid locking the stream for
                 // too long so we can cancel if the device
                 // isn't hooked up to an ethernet stream
-                return (ethernetComm as DeviceComm).ReadFirmwareVersion();
+                return comm.ReadFirmwareVersion();
             });
             _autoIP = await ethernetComm.Stream.RepeatAsync(() => {
                 return EthernetCommands.ReadDynamicIP(ethernetComm);

@@ -521,7 +521,7 @@ namespace Ixbelio.DevicesAsync
 			else
 			{
 				var serial = (_comm.Stream as SerialLineStream);
-				serial.BaudRate = 115200;
+				serial.BaudRate = SerialBootComm.BootBaudRate;
 				serial.Parity = System.IO.Ports.Parity.None;
 				serial.StopBits = System.IO.Ports.StopBits.One;
 
